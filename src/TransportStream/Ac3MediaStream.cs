@@ -1,0 +1,88 @@
+using System;
+using System.Linq;
+using Muxer.ClipInfo;
+using Muxer.Playlist;
+using Muxer.Project;
+using System.Runtime.CompilerServices;
+
+namespace Muxer.TransportStream {
+	public class Ac3MediaStream : MediaStream {
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public override ushort GetPID() {
+			return (ushort)(is_primary ? 0x1100 |(stream_number & 0x1f) : 0x1a00 | (stream_number & 0x1f));
+		}
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override byte GetDefaultPriority() {
+			return 1;
+		}
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Ac3MediaStream(uint presentationStartTime, MediaStreamInfo mediaStreamInfo, bool isPrimary, ClipItem clipItem, byte streamNumber)
+			: base(presentationStartTime, mediaStreamInfo, isPrimary, clipItem, streamNumber) {
+		}
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected override byte[] NextBuffer(out long PTS, out long frameSize, out long PES_data_size) {
+			PTS = -1;
+			frameSize = nextMomItem.size;
+
+			PES_data_size = 0;
+
+			long nextSize = 0;
+			if (nextMomItem.IsLastLine) {
+				LastPacket((uint)(nextMomItem.pts + PTS_DTS_offset));
+				mms.Close();
+				return null;
+			}
+
+			// mom読み込み回数を減らす為、1mom単位でバッファに詰める
+			nextSize = nextMomItem.size;
+			PTS = this.isMain ? nextMomItem.pts + PTS_DTS_offset : -1L;	// PTSは本ストリームがメインのときのみ付ける
+
+			PES_packet pes_packet = new PES_packet(0xFD,
+												   (uint)(nextMomItem.pts + PTS_DTS_offset),
+												   0,
+												   false,
+												   (int)nextSize,
+												   0x71);
+			byte[] pes_header_buff = pes_packet.ToArray();
+			int copyStart = pes_header_buff.Length;
+			PES_data_size = pes_header_buff.Length;
+			byte[] buff = new byte[copyStart + nextSize];
+
+			Array.Copy(pes_header_buff, buff, copyStart);
+
+			// mdf対応
+			if(m_InFilePosition < nextMomItem.offset) {
+				int skpSize = (int)(nextMomItem.offset - this.m_InFilePosition);
+				if (garbage_buffer.Length < skpSize) {
+					garbage_buffer = new byte[skpSize];
+				}
+				mms.Read(garbage_buffer, 0, skpSize);
+				m_InFilePosition = nextMomItem.offset;
+			}
+			m_InFilePosition += mms.Read(buff, copyStart, (int)nextSize);
+
+			if ((buff[copyStart] == 0x77) && (buff[copyStart + 1] == 0x0B)) {
+				for (int i = 0; i < (buff.Length - copyStart) / 2; i++) {
+					byte tmp = buff[i * 2 + copyStart];
+					buff[i * 2 + copyStart] = buff[i * 2 + 1 + copyStart];
+					buff[i * 2 + 1 + copyStart] = tmp;
+				}
+			}
+
+			return buff;
+		}
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override streams_in_ps GetClipInfo_streams_in_ps() {
+			return ((AudioStreamInfo)this.mediaStreamInfo).GetClipInfo_streams_in_ps(GetPID(), ((AudioClipItem)this.clipItem).language);
+		}
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override MoviePlayListFileMPLSPlayListPlayItemSTN_tableStream_attributes GetPlayListStreamAttributes() {
+			return ((AudioStreamInfo)this.mediaStreamInfo).GetPlayListStreamAttributes(((AudioClipItem)this.clipItem).language);
+		}
+	}
+}
