@@ -1,4 +1,3 @@
-using Muxer.Ssif;
 using System;
 using System.IO;
 using System.Text;

@@ -698,6 +698,11 @@ namespace Muxer
             general_profile_compatibility_flag = new byte[32];
             Load(unit, profilePresentFlag, maxNumSubLayersMinus1);
           }
+
+          public override void Load(nal_unit unit)
+          {
+            throw (new NotSupportedException());
+          }
         }
       }
     }

@@ -359,10 +359,10 @@ namespace Muxer.BDN {
             this.stepsField = -1;
         }
         
-        [System.Xml.Serialization.XmlElementAttribute("Fade", typeof(BDNEventInlineEffectFade))]
-        [System.Xml.Serialization.XmlElementAttribute("Position", typeof(BDNEventInlineEffectPosition))]
+        [System.Xml.Serialization.XmlElementAttribute("Fade", typeof(BDNEffectFade))]
+        [System.Xml.Serialization.XmlElementAttribute("Position", typeof(BDNEffectPosition))]
         [System.Xml.Serialization.XmlElementAttribute("Color", typeof(BDNEventInlineEffectColor))]
-        [System.Xml.Serialization.XmlElementAttribute("Crop", typeof(BDNEventInlineEffectCrop))]
+        [System.Xml.Serialization.XmlElementAttribute("Crop", typeof(BDNEffectCrop))]
         public object Item {
             get {
                 return this.itemField;

@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Muxer.Utils;
-using Muxer.Jumps;
 using Muxer.ClipInfo;
 using Muxer.ObjectEditorAttributes;
 

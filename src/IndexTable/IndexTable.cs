@@ -7,7 +7,6 @@ using System.Drawing.Design;
 using System.Runtime.CompilerServices;
 using Muxer.ObjectEditorAttributes;
 using Muxer.Utils;
-using System.Management;
 
 
 namespace Muxer.IndexTable {

@@ -29,6 +29,9 @@ namespace MESManager
 
         private static string m_TempDir;
 
+        // Separator between the cache folder, a hash subfolder and a file name.
+        public const string sMesGuiPath = "\\";
+
         public static string TempDir
         {
             get { return m_TempDir; }

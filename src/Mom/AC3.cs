@@ -75,7 +75,7 @@ namespace Muxer.Mom
             // Only the first error-level item is kept. It becomes the exception text when the .mes
             // file is dropped.
             for (int i = 0; i < ewl.Values.Count; i++)
-                if (ewl.Values[i].Type == LogItemType.Error)
+                if (ewl.Values[i].Type == ErrorWarningInformation.Error)
                 {
                     error = true;
                     error_msg = ewl.Values[i].GetText();

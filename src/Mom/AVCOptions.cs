@@ -1,3 +1,4 @@
+using Muxer.ObjectEditorAttributes;
 using System.ComponentModel;
 using System.Drawing.Design;
 using System.ComponentModel.Design;

@@ -25,6 +25,14 @@ namespace Muxer.Mom {
    return true;
   }
   
+  /// <summary>
+  /// As CanRead(byte), for a bit count that may pass 255.
+  /// </summary>
+  [MethodImpl(MethodImplOptions.NoInlining)]
+  public bool CanRead(int count) {
+   return (this.bufferPos * 8L + this.bufferPosAdditional + count) < (this.buffer.Length * 8L);
+  }
+  
   [MethodImpl(MethodImplOptions.NoInlining)]
   private ulong GetBufferBits(byte count) {
    ulong num;

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Muxer.Serializer;
 using Muxer.Utils;
 
 namespace Muxer.Mom
@@ -739,7 +738,7 @@ namespace Muxer.Mom
 
 										if (buffer.NextBits(32) == 0x5A5A5A5A)
 										{
-											if ((((buffer.NextBits(42) & 0x3ff) + 1) + buff) == position)
+											if (((long)((buffer.NextBits(42) & 0x3ff) + 1) + buff) == position)
 											{
 												firstDTSHeader.XChChannelArrangement = (byte)(buffer.NextBits(46) & 0xf);
 												break;

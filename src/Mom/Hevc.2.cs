@@ -1,5 +1,4 @@
 using Muxer.Common;
-using Muxer.Core.Hdr;
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;

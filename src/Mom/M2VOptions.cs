@@ -1,4 +1,4 @@
-using Timecode;
+using Muxer.ObjectEditorAttributes;
 using System.ComponentModel;
 using System.Windows.Forms;
 using Muxer.Mom;

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Windows.Forms;
-using Muxer.MESManager;
 using Muxer.Utils;
 
 namespace Muxer.Mom

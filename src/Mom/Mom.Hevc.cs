@@ -4,17 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
-using MediaInfoDotNet;
-using MediaInfoDotNet.Models;
-using MP4Structure;
-using MP4Structure.Info;
 using System.Security.Cryptography;
-using MuxerHID;
-using MuxerHID.Audio;
-using MuxerHID.ConformanceCore;
-using MuxerHID.StandardSupervision;
-using MuxerHID.TSMuxer;
-using MuxUtils;
 
 namespace Muxer.Mom
 {

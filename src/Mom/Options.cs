@@ -1,5 +1,6 @@
 namespace Muxer.Mom
 {
+    using Muxer.ObjectEditorAttributes;
     using System;
     using System.ComponentModel;
     using System.IO;

@@ -1,5 +1,6 @@
 namespace Muxer.Mom
 {
+    using Muxer.ObjectEditorAttributes;
     using System.ComponentModel;
     using System.Xml.Schema;
     using System.Xml.Serialization;

@@ -7,5 +7,9 @@ namespace Muxer.Mom {
   [MethodImpl(MethodImplOptions.NoInlining)]
   public UeofException(string message) : base(message) {
   }
+
+  [MethodImpl(MethodImplOptions.NoInlining)]
+  public UeofException() : base("Unexpected end of the stream.") {
+  }
  }
 }

@@ -193,7 +193,7 @@ namespace Muxer.Mom
         public NameValue[] NameValues { [MethodImpl(MethodImplOptions.NoInlining)] get => m_NameValues; [MethodImpl(MethodImplOptions.NoInlining)] set => m_NameValues = value; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public IndefiniteValueForFieldLogItem(bool ErrorOrWarning, string fieldName, object defaultValue, int GOPNumber, NameValue[] name_values) : base(ErrorOrWarning)
+        public IndefiniteValueForFieldLogItem(bool ErrorOrWarning, string fieldName, object defaultValue, int GOPNumber, params NameValue[] name_values) : base(ErrorOrWarning)
         {
             this.FieldName = fieldName;
             this.DefaultValue = defaultValue;
@@ -247,7 +247,7 @@ namespace Muxer.Mom
         public NameValue[] NameValues { [MethodImpl(MethodImplOptions.NoInlining)] get => m_NameValues; [MethodImpl(MethodImplOptions.NoInlining)] set => m_NameValues = value; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public BigValueLogItem(bool ErrorOrWarning, string fieldName, object fieldValue, int GOPNumber, object MaxValue, NameValue[] name_values) : base(ErrorOrWarning)
+        public BigValueLogItem(bool ErrorOrWarning, string fieldName, object fieldValue, int GOPNumber, object MaxValue, params NameValue[] name_values) : base(ErrorOrWarning)
         {
             this.FieldName = fieldName;
             this.FieldValue = fieldValue;
@@ -297,7 +297,7 @@ namespace Muxer.Mom
         public NameValue[] NameValues { [MethodImpl(MethodImplOptions.NoInlining)] get => m_NameValues; [MethodImpl(MethodImplOptions.NoInlining)] set => m_NameValues = value; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public CombinationIncorrectLogItem(bool ErrorOrWarning, NameValue[] name_values) : base(ErrorOrWarning)
+        public CombinationIncorrectLogItem(bool ErrorOrWarning, params NameValue[] name_values) : base(ErrorOrWarning)
         {
             this.NameValues = name_values;
         }

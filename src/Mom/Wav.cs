@@ -4,8 +4,6 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using Muxer;
 using Muxer.Utils;
-using MESReader;
-using MESWriter;
 
 namespace Muxer.Mom
 {

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
 using System.ComponentModel;
 using Muxer.Utils;
-using Muxer.ClipInfo.StreamCodingInfo;
+using static Muxer.ClipInfo.StreamCodingInfo;
 
 using Muxer.ObjectEditorAttributes;
 

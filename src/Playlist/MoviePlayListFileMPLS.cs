@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Runtime.CompilerServices;
 using Muxer.ObjectEditorAttributes;
-using Muxer.Streams.Elementary;
 using Muxer.Utils;
 
 namespace Muxer.Playlist

@@ -5,6 +5,7 @@ using System.Linq;
 using System.ComponentModel;
 using System.Xml.Serialization;
 using Muxer.Utils;
+using Muxer.Events;
 using Muxer.Buffers;
 using Muxer.TransportStream;
 using Muxer.ObjectEditorAttributes;

@@ -2,7 +2,6 @@ using System.Windows.Forms;
 using System.Drawing.Design;
 using System.Runtime.CompilerServices;
 using Muxer.ObjectEditorAttributes;
-using System.Management;
 using Muxer.Utils;
 
 namespace Muxer.TransportStream

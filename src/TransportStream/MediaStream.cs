@@ -6,6 +6,7 @@ using Muxer.Playlist;
 using Muxer.ClipInfo;
 using Muxer.Project;
 using Muxer.Buffers;
+using Muxer.Events;
 
 namespace Muxer.TransportStream
 {

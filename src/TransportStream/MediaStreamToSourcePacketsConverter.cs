@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using Muxer.Events;
 using Muxer.Buffers;
-using Muxer.Data;
 using Muxer.Utils;
 using System.Linq;
 

@@ -5,7 +5,6 @@ namespace Muxer.TransportStream
     #region Using Directives
 
     using Muxer.ClipInfo;
-    using Muxer.Errors;
     using Muxer.Playlist;
     using Muxer.Project;
     using Muxer.Utils;
@@ -222,7 +221,7 @@ namespace Muxer.TransportStream
             foreach (ClipItem item in clipItems)
             {
                 string fileName = item.mes_file_name;
-                int offset_ms = item.offset_ms;
+                long offset_ms = item.offset_ms;
                 ulong startBlock = item.start_block;
                 ulong endBlock = item.end_block;
 

@@ -72,6 +72,32 @@ namespace Muxer.TransportStream
             return Int64.Parse(s);
         }
 
+        /// <summary>
+        /// A setting of a section, stored in the flat report as section_name.
+        /// </summary>
+        public string GetValue(string section, string name)
+        {
+            return GetValue(section + "_" + name);
+        }
+
+        public byte GetByte(string section, string name)
+        {
+            return GetByte(section + "_" + name);
+        }
+
+        /// <summary>
+        /// A setting whose name is a hidden string; see Project/CryptString.cs.
+        /// </summary>
+        public byte GetByte(int id)
+        {
+            return GetByte(Muxer.Project.CryptString.ol99ukmDA(id));
+        }
+
+        public int GetInt(int id)
+        {
+            return GetInt(Muxer.Project.CryptString.ol99ukmDA(id));
+        }
+
         public bool Exists(string name)
         {
             return dict.ContainsKey(name);
