@@ -148,7 +148,7 @@ namespace Muxer
             [MethodImpl(MethodImplOptions.NoInlining)]
             public IndexTableFile()
             {
-                this.type_indicatorField = "TYPE";
+                this.type_indicatorField = "INDX";
                 this.version_numberField = "0200";
                 this.appInfoBDMVField = new IndexTableFileAppInfoBDMV();
                 this.indexesField = new IndexTableFileIndexes();
@@ -198,7 +198,7 @@ namespace Muxer
             [MethodImpl(MethodImplOptions.NoInlining)]
             public void Mux(MyBitWriter bw)
             {
-                // The two four-character strings open the file; the default "TYPE" and "0200" take
+                // The two four-character strings open the file; the default "INDX" and "0200" take
                 // eight bytes together.
                 bw.WriteASCIIString(this.type_indicator);
                 bw.WriteASCIIString(this.version_number);

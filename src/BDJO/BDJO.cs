@@ -166,9 +166,9 @@ namespace Muxer.BDJO
 
         public void Mux(MyBitWriter bw)
         {
-            // 8-byte header: the "MOBJ" type id and the version; parse reads both back as 4 raw
+            // 8-byte header: the "BDJO" type id and the version; parse reads both back as 4 raw
             // characters each.
-            bw.WriteASCIIString("MOBJ");
+            bw.WriteASCIIString("BDJO");
             if (BDJOVersion == BDJOVERSION.BDJO0200)
             {
                 bw.WriteASCIIString("0200");

@@ -143,7 +143,7 @@ namespace Muxer.BDJO
             // The setter rewrites the array's items in place, so the caller's array holds the
             // converted names afterwards. Null or empty items are left as they are. A name of any
             // length other than 5 must parse as a decimal integer, or int.Parse throws. It is then
-            // stored as at least five lowercase hex digits. For example, "123" becomes "0007b".
+            // stored as at least five decimal digits. For example, "123" becomes "00123".
             set
             {
                 m_PlayList_file_names = value;
@@ -153,7 +153,7 @@ namespace Muxer.BDJO
                     if ((m_PlayList_file_names[a] == null) || (m_PlayList_file_names[a] == "")) continue;
                     if (m_PlayList_file_names[a].Length != 5)
                     {
-                        m_PlayList_file_names[a] = int.Parse(m_PlayList_file_names[a]).ToString("x5");
+                        m_PlayList_file_names[a] = int.Parse(m_PlayList_file_names[a]).ToString("D5");
                         continue;
                     }
                     try

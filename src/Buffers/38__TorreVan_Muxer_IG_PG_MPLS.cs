@@ -431,7 +431,7 @@ namespace Muxer.Playlist
         {
             // type_indicator has no setter, so the value set here is always the one written first
             // by Mux.
-            type_indicatorField = "";
+            type_indicatorField = "MPLS";
             version_numberField = "0300";
             m_appInfoPlayList = new MoviePlayListFileMPLSAppInfoPlayList();
             m_playList = new MoviePlayListFileMPLSPlayList();
@@ -607,23 +607,28 @@ namespace Muxer.Playlist
                 {
                     for (int i = 0; i < PlayList.Loop_PlayItem.Length; i++)
                     {
-                        // Each PG and IG stream in a PlayItem gets one SS entry appended, which
-                        // carries over that stream's offset_sequence_id_ref in the same order.
-                        // Every call appends again to whatever the arrays already hold.
+                        // Each PG and IG stream in a PlayItem has one SS entry, added when missing,
+                        // which carries over that stream's offset_sequence_id_ref in the same order.
                         for (int j = 0; j < PlayList.Loop_PlayItem[i].STN_table.Loop_PG_textST_stream.Length; j++)
                         {
                             PG_stream_entry_SS[] pgs = ExtensionData.STNTable[i].Loop_PG_stream;
-                            Array.Resize(ref pgs, pgs.Length + 1);
-                            pgs[pgs.Length - 1] = new PG_stream_entry_SS();
-                            pgs[pgs.Length - 1].PG_offset_sequence_id_ref = PlayList.Loop_PlayItem[i].STN_table.Loop_PG_textST_stream[j].offset_sequence_id_ref;
+                            if (pgs.Length <= j)
+                            {
+                                Array.Resize(ref pgs, j + 1);
+                                pgs[j] = new PG_stream_entry_SS();
+                            }
+                            pgs[j].PG_offset_sequence_id_ref = PlayList.Loop_PlayItem[i].STN_table.Loop_PG_textST_stream[j].offset_sequence_id_ref;
                             ExtensionData.STNTable[i].Loop_PG_stream = pgs;
                         }
                         for (int j = 0; j < PlayList.Loop_PlayItem[i].STN_table.Loop_IG_stream.Length; j++)
                         {
                             IG_stream_entry_SS[] igs = ExtensionData.STNTable[i].Loop_IG_stream;
-                            Array.Resize(ref igs, igs.Length + 1);
-                            igs[igs.Length - 1] = new IG_stream_entry_SS();
-                            igs[igs.Length - 1].IG_offset_sequence_id_ref = PlayList.Loop_PlayItem[i].STN_table.Loop_IG_stream[j].offset_sequence_id_ref;
+                            if (igs.Length <= j)
+                            {
+                                Array.Resize(ref igs, j + 1);
+                                igs[j] = new IG_stream_entry_SS();
+                            }
+                            igs[j].IG_offset_sequence_id_ref = PlayList.Loop_PlayItem[i].STN_table.Loop_IG_stream[j].offset_sequence_id_ref;
                             ExtensionData.STNTable[i].Loop_IG_stream = igs;
                         }
                     }

@@ -64,7 +64,7 @@ namespace Muxer.ClipInfo
 		{
 			//Defaults
 			this._following_Clip_Information_file_name = "00000";
-			this._Clip_codec_identifier = "HEVC";
+			this._Clip_codec_identifier = "M2TS";
 		}
 	}
 }

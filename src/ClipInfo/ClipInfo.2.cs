@@ -197,6 +197,7 @@ namespace Muxer.ClipInfo
             // 24 zero bits followed by the 8-bit entry count on line 211 make up one 32-bit word.
             bw.SetBits(0, 24);
 
+            this.DataEntries = new ExtDataEntry[0];
             // Entries must be appended before the count on line 211 is written, because that count
             // is taken from DataEntries.Length.
             if (this.ExtentStartPoint != null)
@@ -251,18 +252,17 @@ namespace Muxer.ClipInfo
                 bw.WriteAddress("extDataStart_5", cilPos);
                 this.ProgramInfo.Mux(bw, true);
                 bw.FillByByte(0, 2);
-                // No ProgramInfoSize slot is reserved in this method. The slot filled here has to
-                // come from the ProgramInfo.Mux overload called with true.
-                bw.WriteSize("ProgramInfoSize");
+                // The slot filled here is the one the ProgramInfo.Mux overload called with true
+                // left open.
+                bw.WriteSize("ProgramInfo");
             }
 
             if (this.cpi != null)
             {
                 bw.WriteAddress("extDataStart_6", cilPos);
                 this.cpi.Mux(bw, true);
-                // As with ProgramInfo, the CPISize slot filled here is not reserved in this
-                // method.
-                bw.WriteSize("CPISize");
+                // As with ProgramInfo, the slot filled here is the one CPI.Mux left open.
+                bw.WriteSize(Muxer.Resources.Resources.ln_CPI);
             }
 
             // Filled last, so the size covers the header and every data block written above.

@@ -78,8 +78,7 @@ namespace Muxer.Playlist
     }
 
     /// <summary>
-    /// Grows the array by one for each call. Mux calls it again on every run without clearing
-    /// DataEntries, so a second Mux on the same object repeats the entries.
+    /// Grows the array by one for each call. Mux clears DataEntries before the first call.
     /// </summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     void addDataEntry(int entryID1, int entryID2, int length)
@@ -224,6 +223,7 @@ namespace Muxer.Playlist
       // The 24 zero bits here, plus the 8-bit entry count written later, fill one 32-bit word.
       bw.SetBits(0, 24);//reserved_for_word_align);
 
+      DataEntries = new ExtDataEntry[0];
       if (pip_metadata != null)
       {
         byte[] pip_metadataBytes = pip_metadata.GetBuffer();
@@ -282,11 +282,7 @@ namespace Muxer.Playlist
       if (pip_metadata != null)
       {
         byte[] pip_metadataBytes = pip_metadata.GetBuffer();
-        // The address name matches only the PiP-only path, not the "EXTDATA_ENTRYPOS11" name
-        // reserved in the directory loop.
-        bw.WriteAddress("ExtDataAddr[1]pip_metadata", extensionDataFieldsPos);
-        // Writes another length word before the data, on top of the one already in the directory.
-        bw.SetBits(pip_metadataBytes.Length, 32); //ext_data_length
+        bw.WriteAddress("EXTDATA_ENTRYPOS11", extensionDataFieldsPos);
         bw.AddBuffer(pip_metadataBytes);
       }
 
@@ -295,7 +291,7 @@ namespace Muxer.Playlist
 
       if (STNTable != null)
       {
-        bw.WriteAddress("ExtDataAddrSTN_table_SS", extensionDataFieldsPos);
+        bw.WriteAddress("EXTDATA_ENTRYPOS21", extensionDataFieldsPos);
 
         int STNTableCurrentSize = 0;
         for (int a = 0; a < STNTable.Length; a++)
@@ -314,7 +310,7 @@ namespace Muxer.Playlist
             size = bw.Length - guardPos;
           }
 
-          bw.WriteSize("ExtDataAddrSTN_table_SS[]");
+          bw.WriteSize(str.length_size);
 
           STNTableCurrentSize += size;
         }
@@ -328,7 +324,7 @@ namespace Muxer.Playlist
 
       if (subPathes != null)
       {
-        bw.WriteAddress("ExtDataAddrSubPath", extensionDataFieldsPos);
+        bw.WriteAddress("EXTDATA_ENTRYPOS22", extensionDataFieldsPos);
         // The size counted here starts at the reserved length word, so the patched length includes
         // those 4 bytes. This matches the +4 used when measuring.
         int subPathesPos = bw.Length;
@@ -338,7 +334,7 @@ namespace Muxer.Playlist
         foreach (MoviePlayListFileMPLSPlayListSubPath o in subPathes)
         {
           o.Mux(bw, true);
-          bw.WriteSize("SubPath");
+          bw.WriteSize("SubPath_length");
         }
 
         int subPathesCurrentSize = bw.Length - subPathesPos;
@@ -360,7 +356,7 @@ namespace Muxer.Playlist
       {
         byte[] staticMetadataBytes = staticMetadata.GetBuffer();
         // Static metadata is written without padding, so the total length follows its own size.
-        bw.WriteAddress("StaticMetadata", extensionDataFieldsPos);
+        bw.WriteAddress("EXTDATA_ENTRYPOS35", extensionDataFieldsPos);
         bw.AddBuffer(staticMetadataBytes);
       }
 

@@ -30,7 +30,7 @@ namespace Muxer.Playlist
         public MoviePlayListFileMPLSPlayListPlayItem()
         {
             this.clip_Information_file_nameField = "";
-            this.clip_codec_identifierField = "";
+            this.clip_codec_identifierField = "M2TS";
             this.connection_conditionField = ConnectionCondition.cc1;
             this.uO_mask_tableField = new MoviePlayListFileMPLSAppInfoPlayListUO_mask_table();
             this.m_multi_clip_entries = new MoviePlayListFileMPLSPlayListPlayItemMulti_clip_entries();

@@ -1420,13 +1420,13 @@ namespace Muxer.Project
 			if (!abort_flag)
 			{
 				Directory.CreateDirectory(Path + "BDMV");
+				Directory.CreateDirectory(Path + "Disc\\BDMV");
 
 				MovieObject.MuxToFile(Path + "BDMV\\MovieObject.bdmv");
-				// File.Copy without overwrite throws if the file is already in Disc\BDMV.
-				File.Copy(Path + "BDMV\\MovieObject.bdmv", Path + "Disc\\BDMV\\MovieObject.bdmv");
+				File.Copy(Path + "BDMV\\MovieObject.bdmv", Path + "Disc\\BDMV\\MovieObject.bdmv", true);
 
 				IndexTable.MuxToFile(Path + "BDMV\\index.bdmv");
-				File.Copy(Path + "BDMV\\index.bdmv", Path + "Disc\\BDMV\\index.bdmv");
+				File.Copy(Path + "BDMV\\index.bdmv", Path + "Disc\\BDMV\\index.bdmv", true);
 			}
 
 			if (OtherFiles != null && OtherFiles.Length != 0)

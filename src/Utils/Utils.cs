@@ -23,7 +23,7 @@ namespace Muxer.Utils
             Directory.CreateDirectory(destDirName);
             foreach (string path in Directory.GetFiles(sourceDirName))
             {
-                File.Copy(path, destDirName + Path.DirectorySeparatorChar + Path.GetFileName(path));
+                File.Copy(path, destDirName + Path.DirectorySeparatorChar + Path.GetFileName(path), true);
             }
             foreach (string str in Directory.GetDirectories(sourceDirName))
             {
