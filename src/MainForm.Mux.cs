@@ -142,7 +142,8 @@ namespace Muxer
 			}
 			catch (Exception e)
 			{
-				WriteLog(3, e.Message, 200, 0, 0, false, true);
+				foreach (string line in e.Message.Split('\n'))
+					WriteLog(3, line.TrimEnd('\r'), 200, 0, 0, false, true);
 				return false;
 			}
 			finally
