@@ -137,11 +137,12 @@ namespace Muxer.Mom {
                 public int[,,] ScalingList; /* [4] [6] [64] */
 
                 [MethodImpl(MethodImplOptions.NoInlining)]
-                public scaling_list_data(nal_unit unit) : base(unit) {
+                public scaling_list_data(nal_unit unit) : base() {
                     scaling_list_pred_mode_flag = new byte[4, 6];
                     scaling_list_pred_matrix_id_delta = new ulong[4, 6];
                     scaling_list_dc_coef_minus8 = new long[4, 6];
                     ScalingList = new int[4, 6, 64];
+                    Load(unit);
                 }
 
                 [MethodImpl(MethodImplOptions.NoInlining)]
@@ -180,7 +181,7 @@ namespace Muxer.Mom {
                 public byte[] cbr_flag;
 
                 [MethodImpl(MethodImplOptions.NoInlining)]
-                public sub_layer_hrd_parameters(nal_unit unit, int subLayerId, int CpbCnt, bool sub_pic_hrd_params_present_flag) : base(unit) {
+                public sub_layer_hrd_parameters(nal_unit unit, int subLayerId, int CpbCnt, bool sub_pic_hrd_params_present_flag) : base() {
                     Load(unit, subLayerId, CpbCnt, sub_pic_hrd_params_present_flag);
                 }
 
@@ -360,7 +361,7 @@ namespace Muxer.Mom {
                 public sub_layer_hrd_parameters vc1_hrd_parameters;
 
                 [MethodImpl(MethodImplOptions.NoInlining)]
-                public hrd_parameters(nal_unit unit, int commonInfPresentFlag, int maxNumSubLayersMinus1) : base(unit) {
+                public hrd_parameters(nal_unit unit, int commonInfPresentFlag, int maxNumSubLayersMinus1) : base() {
                     Load(unit, commonInfPresentFlag, maxNumSubLayersMinus1);
                 }
 

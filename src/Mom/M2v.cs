@@ -103,9 +103,8 @@ namespace Muxer.Mom {
 					OutputMDInfoFileStreamWriter.WriteLine("FRAME_RATE_CORRECT_CCITT " + (videoSeq.frame_rate_correct ? "integer(1)" : "?"));
 					OutputMDInfoFileStreamWriter.WriteLine("ASPECT_RATIO_CORRECT_CCITT " + (videoSeq.aspect_ration_correct ? "integer(1)" : "?"));
 					OutputMDInfoFileStreamWriter.WriteLine("COMBINATION_OF_VIDEO_FORMAT_AND_FRAME_RATE_CCITT " + (videoSeq.combination_of_video_format_and_frame_rate_correct ? "integer(1)" : "?"));
-					// The HEIGHT line holds width and the WIDTH line holds height, as written.
-					OutputMDInfoFileStreamWriter.WriteLine("HEIGHT " + videoSeq.width);
-					OutputMDInfoFileStreamWriter.WriteLine("WIDTH " + videoSeq.height);
+					OutputMDInfoFileStreamWriter.WriteLine("HEIGHT " + videoSeq.height);
+					OutputMDInfoFileStreamWriter.WriteLine("WIDTH " + videoSeq.width);
 					OutputMDInfoFileStreamWriter.WriteLine("PROGRESSIVE_PICTURE " + (videoSeq.progressive ? "integer(1)" : "?"));
 					OutputMDInfoFileStreamWriter.WriteLine("DISPLAY_HEIGHT_WIDTH_CORRECT_CCITT " + (videoSeq.display_width_height_correct ? "integer(1)" : "?"));
 					OutputMDInfoFileStreamWriter.WriteLine("VARIABLE_BITRATE " + (videoSeq.variable_bitrate ? "integer(1)" : "?"));

@@ -77,6 +77,10 @@ namespace Muxer.ObjectEditorAttributes
 			if (value is bool)
 				return error;
 			SetAll(value, error);
+			// The group object stays the same, so the grid does not repaint its rows by itself.
+			Control view = service as Control;
+			if (view != null)
+				view.Invalidate();
 			return value;
 		}
 
