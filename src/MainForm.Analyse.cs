@@ -145,6 +145,8 @@ namespace Muxer
 		private void ShowFindings(ErrorWarningList ewl)
 		{
 			ewl.AddToLog(findings);
+			if (findings.Items.Count > 0)
+				findings.EnsureVisible(findings.Items.Count - 1);
 			using (Graphics g = findings.CreateGraphics())
 				findings.Columns[0].Width = Math.Max(findings.Columns[0].Width, ewl.TextWidts(g, findings.Font));
 		}
