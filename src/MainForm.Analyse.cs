@@ -13,6 +13,7 @@ namespace Muxer
 	public partial class MainForm
 	{
 		private readonly ListView findings = new ListView();
+		private readonly TabPage findingsPage = new TabPage("Errors and warnings");
 
 		partial void InitAnalyseCommands()
 		{
@@ -26,9 +27,8 @@ namespace Muxer
 			findings.Columns.Add("", 600);
 			findings.FullRowSelect = true;
 			findings.Dock = DockStyle.Fill;
-			TabPage page = new TabPage("Errors and warnings");
-			page.Controls.Add(findings);
-			tabs.TabPages.Add(page);
+			findingsPage.Controls.Add(findings);
+			tabs.TabPages.Add(findingsPage);
 
 			ToolStripMenuItem streams = new ToolStripMenuItem("&Streams");
 			streams.DropDownItems.Add("&Analyze...", null, delegate
@@ -110,6 +110,7 @@ namespace Muxer
 		/// </summary>
 		public void AnalyseStreams(params string[] fileNames)
 		{
+			tabs.SelectedTab = findingsPage;
 			abortRequested = false;
 			Options options = Options.Load();
 			foreach (string fileName in fileNames)
