@@ -568,6 +568,13 @@ namespace Muxer.Playlist
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SaveToXML(string fileName)
         {
+            XmlWriterSettings xmlSettings = new XmlWriterSettings();
+            xmlSettings.Indent = true;
+            xmlSettings.IndentChars = " ";
+            xmlSettings.Encoding = System.Text.Encoding.Unicode;
+            XmlWriter writer = XmlWriter.Create(fileName, xmlSettings);
+            xmlSerializer.Serialize(writer, this);
+            writer.Close();
         }
 
         /// <summary>

@@ -32,7 +32,7 @@ namespace Muxer.ClipInfo {
 		}
 
 		public ClipInfoFont() {
-			_font_file_name = "LIST\0"; // // // 5-bytes string. "LIST" is registered by BDA.
+			_font_file_name = "00000"; // // // 5-bytes string.
 		}
 	}
 }

@@ -124,6 +124,13 @@ namespace Muxer.ClipInfo
 
 		public void SaveToXML (string fileName)
 		{
+			XmlWriterSettings xmlSettings = new XmlWriterSettings ();
+			xmlSettings.Indent = true;
+			xmlSettings.IndentChars = " ";
+			xmlSettings.Encoding = System.Text.Encoding.Unicode;
+			XmlWriter writer = XmlWriter.Create (fileName, xmlSettings);
+			xmlSerializer.Serialize (writer, this);
+			writer.Close ();
 		}
 
 		/// <summary>

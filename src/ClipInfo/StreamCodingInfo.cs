@@ -228,7 +228,7 @@ namespace Muxer.ClipInfo
 			}
 		}
 		[PropertyOrder(53)]
-		[DynamicPropertyFilter("cri_present_flag", "0x24")]
+		[DynamicPropertyFilter("stream_coding_type", "0x24")]
 		public int cri_present_flag
 		{
 			get
@@ -241,7 +241,7 @@ namespace Muxer.ClipInfo
 			}
 		}
 		[PropertyOrder(55)]
-		[DynamicPropertyFilter("dynamic_range_type", "0x24")]
+		[DynamicPropertyFilter("stream_coding_type", "0x24")]
 		public int dynamic_range_type
 		{
 			get
@@ -254,7 +254,7 @@ namespace Muxer.ClipInfo
 			}
 		}
 		[PropertyOrder(55)]
-		[DynamicPropertyFilter("color_space", "0x24")]
+		[DynamicPropertyFilter("stream_coding_type", "0x24")]
 		public int color_space
 		{
 			get
@@ -267,7 +267,7 @@ namespace Muxer.ClipInfo
 			}
 		}
 		[PropertyOrder(55)]
-		[DynamicPropertyFilter("HDR10plus_present_flag", "0x24")]
+		[DynamicPropertyFilter("stream_coding_type", "0x24")]
 		public int HDR10plus_present_flag
 		{
 			get
@@ -280,7 +280,7 @@ namespace Muxer.ClipInfo
 			}
 		}
 		[PropertyOrder(58)]
-		[DynamicPropertyFilter("number_of_offset_sequences", "0x20")]
+		[DynamicPropertyFilter("stream_coding_type", "0x20")]
 		public int number_of_offset_sequences
 		{
 			get
@@ -427,11 +427,11 @@ namespace Muxer.ClipInfo
 			_aspect_ration = AspectRatio.ar4_3;
 			_audio_presentation_type = AudioPresentationType.apt1;
 			_sampling_frequency = SamplingFrequency.sf1;
-			_audio_language_code = "";
-			_PG_language_code = "";
-			_IG_language_code = "";
+			_audio_language_code = "und";
+			_PG_language_code = "und";
+			_IG_language_code = "und";
 			_character_code = CharacterCode.cc01;
-			_textST_language_code = "";
+			_textST_language_code = "und";
 			_isrc = new ISRC();
 		}
 

@@ -193,7 +193,7 @@ namespace Muxer.IndexTable {
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
         public Bdjo() {
             this.BD_J_typeField = ((byte)(3));
-            this.bdjo_file_nameField = "(bdjo_file_name)";
+            this.bdjo_file_nameField = "00000";
         }
     }
 

@@ -6,8 +6,8 @@ using System.Globalization;
 namespace Muxer.ObjectEditorAttributes
 {
 	/// <summary>
-	/// Lets an array property expand as [0], [1] … in the grid. On a property that is not an array
-	/// it acts as the property type's own converter.
+	/// Lets an array property expand as [0], [1] … in the grid, in that order. On a property that
+	/// is not an array it acts as the property type's own converter.
 	/// </summary>
 	public class ArrayTypeConverter : ArrayConverter
 	{
@@ -50,7 +50,7 @@ namespace Muxer.ObjectEditorAttributes
 
 		public override PropertyDescriptorCollection GetProperties(ITypeDescriptorContext context, object value, Attribute[] attributes)
 		{
-			return own != null ? own.GetProperties(context, value, attributes) : base.GetProperties(context, value, attributes);
+			return own != null ? own.GetProperties(context, value, attributes) : PropertySorter.KeepOrder(base.GetProperties(context, value, attributes));
 		}
 
 		public override bool GetStandardValuesSupported(ITypeDescriptorContext context)

@@ -147,7 +147,7 @@ namespace Muxer.Playlist
 
         private int _cri_present_flag;
         [PropertyOrder(53)]
-        [DynamicPropertyFilter("cri_present_flag", "0x24")]
+        [DynamicPropertyFilter("stream_coding_type", "0x24")]
         public int cri_present_flag
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
@@ -158,7 +158,7 @@ namespace Muxer.Playlist
 
         private int _dynamic_range_type;
         [PropertyOrder(55)]
-        [DynamicPropertyFilter("dynamic_range_type", "0x24")]
+        [DynamicPropertyFilter("stream_coding_type", "0x24")]
         public int dynamic_range_type
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
@@ -169,7 +169,7 @@ namespace Muxer.Playlist
 
         private int _color_space;
         [PropertyOrder(55)]
-        [DynamicPropertyFilter("color_space", "0x24")]
+        [DynamicPropertyFilter("stream_coding_type", "0x24")]
         public int color_space
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
@@ -179,7 +179,7 @@ namespace Muxer.Playlist
         }
 
         private int _HDR10plus_flag;
-        [DynamicPropertyFilter("HDR10plus_flag", "0x24")]
+        [DynamicPropertyFilter("stream_coding_type", "0x24")]
         [PropertyOrder(56)]
         public int HDR10plus_flag
         {
