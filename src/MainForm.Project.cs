@@ -17,12 +17,19 @@ namespace Muxer
 		private const string XmlFilter = "XML files (*.xml)|*.xml|All files (*.*)|*.*";
 		// The file the project was opened from or last saved to; null for a new project.
 		private string projectFileName;
+		// The grid's open rows and selected row, as paths of labels, kept across its reloads.
+		private readonly HashSet<string> openRows = new HashSet<string>();
+		private string selectedRow;
 
 		partial void InitProjectCommands()
 		{
 			// Rows come in the order their converters give (PropertyOrder), with no category row.
 			grid.PropertySort = PropertySort.NoSort;
 			grid.PropertyValueChanged += delegate { RefreshGrid(); };
+			// Mono's grid reloads itself, closing every row, whenever a dialog disables the window;
+			// the rows open when the user clicked or typed are opened again once it is enabled.
+			KeepStateOnInput(grid);
+			grid.EnabledChanged += delegate { if (grid.Enabled) RestoreGridState(); };
 
 			ToolStripMenuItem file = new ToolStripMenuItem("&File");
 			file.DropDownItems.Add("&New", null, delegate { Run(NewProject); });
@@ -137,15 +144,34 @@ namespace Muxer
 		/// </summary>
 		public void RefreshGrid()
 		{
-			HashSet<string> expanded = new HashSet<string>();
-			GridItem root = RootItem();
-			string selected = grid.SelectedGridItem == null ? null : PathOf(grid.SelectedGridItem);
-			if (root != null)
-				CollectExpanded(root, "", expanded);
+			KeepGridState();
 			grid.Refresh();
-			root = RootItem();
+			RestoreGridState();
+		}
+
+		private void KeepStateOnInput(Control control)
+		{
+			control.MouseDown += delegate { KeepGridState(); };
+			control.KeyDown += delegate { KeepGridState(); };
+			foreach (Control child in control.Controls)
+				KeepStateOnInput(child);
+		}
+
+		private void KeepGridState()
+		{
+			GridItem root = RootItem();
+			if (root == null)
+				return;
+			openRows.Clear();
+			CollectExpanded(root, "", openRows);
+			selectedRow = PathOf(grid.SelectedGridItem);
+		}
+
+		private void RestoreGridState()
+		{
+			GridItem root = RootItem();
 			if (root != null)
-				RestoreExpanded(root, "", expanded, selected);
+				RestoreExpanded(root, "", openRows, selectedRow);
 		}
 
 		private GridItem RootItem()
@@ -220,6 +246,7 @@ namespace Muxer
 
 		private void Run(Action command)
 		{
+			KeepGridState();
 			try
 			{
 				command();
