@@ -48,9 +48,9 @@ namespace Muxer
 			});
 			streams.DropDownItems.Add("A&ssign analysis...", null, delegate
 			{
-				string mom = PickFile("The analysis map", "Analysis map (*.mom)|*.mom");
-				string mes = mom == null ? null : PickFile("The analysis report", "Analysis report (*.mes)|*.mes");
-				string stream = mes == null ? null : PickFile("The stream they describe", "All files (*.*)|*.*");
+				string mom = AskOpen("Analysis map (*.mom)|*.mom", "The analysis map");
+				string mes = mom == null ? null : AskOpen("Analysis report (*.mes)|*.mes", "The analysis report");
+				string stream = mes == null ? null : AskOpen("All files (*.*)|*.*", "The stream they describe");
 				if (stream != null)
 					MESManager.MESManager.AssignMOM(mom, mes, stream);
 			});
@@ -63,16 +63,6 @@ namespace Muxer
 		public ListView Findings
 		{
 			get { return findings; }
-		}
-
-		private string PickFile(string title, string filter)
-		{
-			using (OpenFileDialog dialog = new OpenFileDialog())
-			{
-				dialog.Title = title;
-				dialog.Filter = filter;
-				return dialog.ShowDialog(this) == DialogResult.OK ? dialog.FileName : null;
-			}
 		}
 
 		/// <summary>

@@ -302,10 +302,12 @@ namespace Muxer
 				ExportStructure(structure, fileName);
 		}
 
-		private string AskOpen(string filter)
+		private string AskOpen(string filter, string title = null)
 		{
 			using (OpenFileDialog dialog = new OpenFileDialog())
 			{
+				if (title != null)
+					dialog.Title = title;
 				dialog.Filter = filter;
 				return dialog.ShowDialog(this) == DialogResult.OK ? dialog.FileName : null;
 			}
