@@ -6,8 +6,9 @@ using Muxer.Project;
 namespace Muxer
 {
 	/// <summary>
-	/// Main window: the project in a property grid above the log and the findings, the progress bars
-	/// at the bottom. The File, Streams and mux commands are added by the other parts of this class.
+	/// Main window: the project in a property grid above the log and the findings, the mux commands
+	/// and progress bars at the bottom. The File, Streams and mux commands are added by the other
+	/// parts of this class.
 	/// </summary>
 	public partial class MainForm : Form
 	{
@@ -16,7 +17,8 @@ namespace Muxer
 		private readonly SplitContainer split = new SplitContainer();
 		private readonly TabControl tabs = new TabControl();
 		private readonly Panel bottom = new Panel();
-		// The whole project and the current clip (or stream); shared by muxing and analysis.
+		// The whole project and the current clip (or stream); shared by muxing and analysis, laid
+		// out in the bottom panel by the mux part.
 		private readonly ProgressBar fullProgress = new ProgressBar();
 		private readonly ProgressBar localProgress = new ProgressBar();
 		// Set by the Abort command; muxing and analysis poll it.
@@ -37,12 +39,8 @@ namespace Muxer
 			split.Orientation = Orientation.Horizontal;
 			split.Panel1.Controls.Add(grid);
 			split.Panel2.Controls.Add(tabs);
-			fullProgress.Dock = DockStyle.Bottom;
-			localProgress.Dock = DockStyle.Bottom;
 			bottom.Dock = DockStyle.Bottom;
 			bottom.AutoSize = true;
-			bottom.Controls.Add(localProgress);
-			bottom.Controls.Add(fullProgress);
 			Controls.Add(split);
 			Controls.Add(bottom);
 			Controls.Add(menu);
