@@ -31,7 +31,7 @@ namespace Muxer
 			tabs.TabPages.Add(findingsPage);
 
 			ToolStripMenuItem streams = new ToolStripMenuItem("&Streams");
-			streams.DropDownItems.Add("&Analyze...", null, delegate
+			streams.DropDownItems.Add("&Analyze...", null, delegate { Run(delegate
 			{
 				using (OpenFileDialog dialog = new OpenFileDialog())
 				{
@@ -40,20 +40,20 @@ namespace Muxer
 					if (dialog.ShowDialog(this) == DialogResult.OK)
 						AnalyseStreams(dialog.FileNames);
 				}
-			});
-			streams.DropDownItems.Add("&Options...", null, delegate
+			}); });
+			streams.DropDownItems.Add("&Options...", null, delegate { Run(delegate
 			{
 				using (OptionsForm dialog = new OptionsForm(Options.Load()))
 					dialog.ShowDialog(this);
-			});
-			streams.DropDownItems.Add("A&ssign analysis...", null, delegate
+			}); });
+			streams.DropDownItems.Add("A&ssign analysis...", null, delegate { Run(delegate
 			{
 				string mom = AskOpen("Analysis map (*.mom)|*.mom", "The analysis map");
 				string mes = mom == null ? null : AskOpen("Analysis report (*.mes)|*.mes", "The analysis report");
 				string stream = mes == null ? null : AskOpen("All files (*.*)|*.*", "The stream they describe");
 				if (stream != null)
 					MESManager.MESManager.AssignMOM(mom, mes, stream);
-			});
+			}); });
 			menu.Items.Add(streams);
 		}
 
@@ -103,32 +103,40 @@ namespace Muxer
 			tabs.SelectedTab = findingsPage;
 			abortRequested = false;
 			Options options = Options.Load();
-			foreach (string fileName in fileNames)
+			EnableMuxCommands(false);
+			try
 			{
-				if (abortRequested)
-					break;
-				findings.Items.Add(Path.GetFileName(fileName));
-				ErrorWarningList failure = new ErrorWarningList();
-				try
+				foreach (string fileName in fileNames)
 				{
-					MediaFile analyser = CreateAnalyser(fileName);
-					localProgress.Value = 0;
-					localProgress.Maximum = analyser.MaxProgress();
-					analyser.progress = delegate(int value, out bool abort, ErrorWarningList ewl)
+					if (abortRequested)
+						break;
+					findings.Items.Add(Path.GetFileName(fileName));
+					ErrorWarningList failure = new ErrorWarningList();
+					try
 					{
-						localProgress.Value = Math.Min(value, localProgress.Maximum);
-						if (ewl != null)
-							ShowFindings(ewl);
-						Application.DoEvents();
-						abort = abortRequested;
-					};
-					analyser.CreateMaps(options, true, project.MESManagerDir);
+						MediaFile analyser = CreateAnalyser(fileName);
+						localProgress.Value = 0;
+						localProgress.Maximum = analyser.MaxProgress();
+						analyser.progress = delegate(int value, out bool abort, ErrorWarningList ewl)
+						{
+							localProgress.Value = Math.Min(value, localProgress.Maximum);
+							if (ewl != null)
+								ShowFindings(ewl);
+							Application.DoEvents();
+							abort = abortRequested;
+						};
+						analyser.CreateMaps(options, true, project.MESManagerDir);
+					}
+					catch (Exception e)
+					{
+						failure.Add(new ExceptionLogItem(true, e));
+					}
+					ShowFindings(failure);
 				}
-				catch (Exception e)
-				{
-					failure.Add(new ExceptionLogItem(true, e));
-				}
-				ShowFindings(failure);
+			}
+			finally
+			{
+				EnableMuxCommands(true);
 			}
 			localProgress.Value = 0;
 		}
