@@ -527,12 +527,12 @@ namespace Muxer.BDJO
             if ((bw.Length - start) % 2 != 0) bw.SetBits(0, 8);
 
             start = bw.Length;
-            // The total counts one length byte per parameter plus each string's Length. For
-            // example, "ab" and "cde" give 2 + 2 + 3 = 7.
+            // The total counts one length byte per parameter plus each string's UTF-8 byte count.
+            // For example, "ab" and "cde" give 2 + 2 + 3 = 7.
             int iTotalParams = parameter_bytes.Length;
             for (int a = 0; a < parameter_bytes.Length; a++)
             {
-                iTotalParams += parameter_bytes[a].Length;
+                iTotalParams += System.Text.Encoding.UTF8.GetByteCount(parameter_bytes[a]);
             }
             bw.SetBits(iTotalParams, 8);
 
