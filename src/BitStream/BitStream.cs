@@ -70,12 +70,11 @@ namespace Muxer.BitStream
                     {
                         num = (num << 8) | this.FBuffer[this.FByteIndex];
                         this.FByteIndex++;
-                        // At the array end the byte index wraps to 0 and the partial value is
-                        // returned.
+                        // At the array end the byte index stays at the end and the missing bytes
+                        // read as 0.
                         if (this.FByteIndex >= this.FBuffer.Length)
                         {
-                            this.FByteIndex = 0;
-                            return num;
+                            return num << ((num2 - 1) << 3);
                         }
                     }
                     return num;
@@ -121,9 +120,9 @@ namespace Muxer.BitStream
                 this.FByteIndex++;
                 if (this.FByteIndex >= this.FBuffer.Length)
                 {
-                    // When the byte that was just finished is the last in the buffer, this returns
-                    // 0 even if the bit read was 1.
-                    return 0L;
+                    // When the byte that was just finished is the last in the buffer, the bit read
+                    // is still returned.
+                    return lee;
                 }
             }
             return lee;
