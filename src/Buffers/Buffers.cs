@@ -436,7 +436,7 @@ namespace Muxer.Buffers
                 frames = new BFrame[0];
             }
             Int64 thisStart = long.MaxValue;
-            Int64 thisEnd = 0;
+            Int64 thisEnd = long.MaxValue;
             if (frames.Length != 0)
             {
                 thisStart = frames[0].PTSOut;
@@ -464,9 +464,9 @@ namespace Muxer.Buffers
             }
             for (int i = 0; i < buffer.frames.Length; i++)
             {
-                // If this buffer started empty, thisEnd stays 0, so every source frame with PTS
-                // above 0 is added again here after the prepend pass; start and end are captured
-                // before either loop runs.
+                // If this buffer started empty, thisEnd stays long.MaxValue, so the prepend pass
+                // alone takes every source frame; start and end are captured before either loop
+                // runs.
                 if (buffer.frames[i].PTSOut > thisEnd)
                 {
                     if (frames.Length == 0)
