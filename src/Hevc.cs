@@ -327,7 +327,7 @@ namespace Muxer
 
             first_slice_segment_in_pic_flag = (byte)unit.bitReader.GetBits(1);
             no_output_of_prior_pics_flag = 0;
-            if (unit.nal_unit_type >= 18 && unit.nal_unit_type <= 23)
+            if (unit.nal_unit_type >= 16 && unit.nal_unit_type <= 23)
             {
               no_output_of_prior_pics_flag = (byte)unit.bitReader.GetBits(1);
             }
@@ -373,7 +373,7 @@ namespace Muxer
                   st_ref_pic_set tmp = new st_ref_pic_set(unit, sps.st_ref_pic_set.Length, sps);
                   this.short_term_ref_pic_set = tmp;
                 }
-                else if (sps.num_short_term_ref_pic_sets > 1)
+                else if (sps.num_short_term_ref_pic_sets > 0)
                 {
                   int idxBits = Ceil_log2((int)sps.num_short_term_ref_pic_sets);
                   int idx = (idxBits > 0) ? (int)unit.bitReader.GetBits((byte)idxBits) : 0;

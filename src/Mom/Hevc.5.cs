@@ -776,8 +776,8 @@ namespace Muxer.Mom
                 {
                     // Skips first_slice_segment_in_pic_flag.
                     bitReader.GetBits(1);
-                    // Types 18..23 carry an extra one-bit flag before the parameter-set id.
-                    if (nal_unit_type >= 18 && nal_unit_type <= 23)
+                    // Types 16..23 carry an extra one-bit flag before the parameter-set id.
+                    if (nal_unit_type >= 16 && nal_unit_type <= 23)
                     {
                         bitReader.GetBits(1);
                     }
