@@ -545,6 +545,10 @@ namespace Muxer.IndexTable {
             {
                 // First pass writes only the fixed entry headers. Each one reserves its own data
                 // address, so all headers come before any data block.
+                if ((item.ID1 == 3) && (item.ID2 == 1) && (item.Disc_Info != null))
+                {
+                    item.Data = item.Disc_Info.ToArray();
+                }
                 item.Mux(bw);
             }
 
