@@ -126,7 +126,7 @@ namespace Muxer.Mom
                         sw.WriteLine("  //framesize = " + sequence.firstEC3Header.FrameSize.ToString());
                         sw.WriteLine("  bsid = " + sequence.firstEC3Header.bsid.ToString());
                         sw.WriteLine("  acmod = " + sequence.firstEC3Header.acmod.ToString());
-                        sw.WriteLine("  base_acmod = " + sequence.firstAC3Header.FsCode.ToString());
+                        sw.WriteLine("  base_acmod = " + sequence.firstAC3Header.AcMode.ToString());
                         sw.WriteLine("  base_frmsiz = " + sequence.firstAC3Header.FrameSizeCode.ToString());
                         sw.WriteLine("  //base_bitrate = " + (sequence.firstAC3Header.FrameSizeCode >> 1).ToString());
                         sw.WriteLine("  base_bsid = " + sequence.firstAC3Header.BsId.ToString());
