@@ -2063,7 +2063,7 @@ namespace Muxer.Mom
                     #region Variables for video_sequence
 
                     bool not_finish;
-                    frame_info[] frames;
+                    frame_info[] frames = null;
                     Byte profile_idc_temp = 0;
                     Byte level_idc_temp = 0;
                     UInt64 pic_width_in_mbs_minus1_temp = 0;
@@ -2087,7 +2087,11 @@ namespace Muxer.Mom
                     do
                     {
                         #region get new GOP
-                        frames = gopm.GetNextGOP(out not_finish);
+                        frame_info[] nextFrames = gopm.GetNextGOP(out not_finish);
+                        // A truncated final GOP yields null; the previous GOP stays the last one.
+                        if (nextFrames == null)
+                            break;
+                        frames = nextFrames;
                         GOP_count++;
 
                         if (frames[frames.Length - 1].end_of_stream)

@@ -33,7 +33,7 @@ namespace Muxer.Mom
                 try
                 {
                     bool more_data;
-                    frame_info[] gop;
+                    frame_info[] gop = null;
                     bool streamSegmented = false;
                     long MOMSpiSegmentFirstOrder = 0;
                     long GOP_dtsShift = 0;
@@ -42,7 +42,15 @@ namespace Muxer.Mom
 
                     do
                     {
-                        gop = gopsMaker.GetNextGOP(out more_data);
+                        frame_info[] nextGop = gopsMaker.GetNextGOP(out more_data);
+                        // A truncated final GOP yields null with no data left; the previous GOP
+                        // stays the last one. An abort within a GOP yields null with data left.
+                        if (nextGop == null)
+                        {
+                            if (more_data) return;
+                            break;
+                        }
+                        gop = nextGop;
                         GOP_count++;
                         if (gop[gop.Length - 1].end_of_stream)
                             NumNonBlankFinished++;
