@@ -146,6 +146,8 @@ namespace Muxer.Mom {
    if ((num5 >= 8)) {
     num2 = checked(num2 + 1);
     num = unchecked((this.bufferPosAdditional + num - 8));
+   } else {
+    num = num5;
    }
    int bufferPos = checked(this.bufferPos + num2);
    int num8 = unchecked((num != 0 ? 1 : 0));
