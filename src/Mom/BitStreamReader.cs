@@ -59,16 +59,16 @@ namespace Muxer.Mom {
   [MethodImpl(MethodImplOptions.NoInlining)]
   private void resetBuffer() {
    // Keeps the last 8 bytes of the old buffer in slots 0..7 and reads the file after them. That
-   // shifts the base offset back by 8, and bufferPos drops by 0x10000, so it points at the same
+   // moves the base offset forward by 0x10000, and bufferPos drops by 0x10000, so it points at the same
    // file byte as before.
-   this.bufferInFileOffset = checked(this.stream.Position - 8L);
+   this.bufferInFileOffset = checked(this.bufferInFileOffset + 0x10000L);
    for (int i = 0; (i < 8); i++) {
     this.buffer[i] = this.buffer[(65536 + i)];
    }
    // Count 0x10000 fills slots 8..0x10007 exactly.
    int num2 = this.stream.Read(this.buffer, 8, 0x10000);
    this.bufferPos -= 0x10000;
-   this.maxBufferPos = (num2 + 8);
+   this.maxBufferPos = ((this.maxBufferPos < 0x10008) ? (this.maxBufferPos - 0x10000) : (num2 + 8));
   }
   
   [MethodImpl(MethodImplOptions.NoInlining)]
