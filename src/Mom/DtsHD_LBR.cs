@@ -70,7 +70,7 @@ namespace Muxer.Mom
             public long units_count;
             public TimeSpan duration;
             public bool first_extension_data_set;
-            public DTSExtensionHeader firstDTSExtensionHeader;
+            public DTSExtensionHeader firstDTSExtensionHeader = new DTSExtensionHeader();
 
             static public int MaxProgress(BitStreamReader bsr)
             {
@@ -244,11 +244,13 @@ namespace Muxer.Mom
                     {
                         nuInfoTextByteSize = (int)bitStream.GetBits(10) + 1;
                     }
-                    // Info text is nuInfoTextByteSize bytes long. It is read in a single call of
-                    // size * 8 bits.
+                    // Info text is nuInfoTextByteSize bytes long. It is read one byte at a time.
                     if (bInfoTextPresent != 0)
                     {
-                        ulong nuInfoTextString = bitStream.GetBits((byte)(nuInfoTextByteSize << 3));
+                        for (int nb = 0; nb < nuInfoTextByteSize; nb++)
+                        {
+                            bitStream.GetBits(8);
+                        }
                     }
 
                     byte nuBitResolution = (byte)bitStream.GetBits(5);
