@@ -308,8 +308,8 @@ namespace Muxer.Mom
 						if(momtxt != null)
 						{							
 							momtxt.WriteLine("16," + eH_new.FrameSize.ToString().PadLeft(13) + "," + offset.ToString().PadLeft(20) + ","
-							                + TS.ToString().PadLeft(13) + "," + TS.ToString("hh\\:mm\\:ss\\.fff") + "," +
-							                TS.ToString().PadLeft(13) + "," + TS.ToString("hh\\:mm\\:ss\\.fff")
+							                + TS.ToString().PadLeft(13) + "," + new TimeSpan((long)TS*1000/9).ToString("hh\\:mm\\:ss\\.fff") + "," +
+							                TS.ToString().PadLeft(13) + "," + new TimeSpan((long)TS*1000/9).ToString("hh\\:mm\\:ss\\.fff")
 							                + ",0");
 						}
 
@@ -390,8 +390,8 @@ namespace Muxer.Mom
 				if(momtxt != null)
 				{
 					momtxt.WriteLine("32," + (0).ToString().PadLeft(13) + "," + (0).ToString().PadLeft(20) + "," +
-					                (0).ToString().PadLeft(13) + "," + (0).ToString("hh\\:mm\\:ss\\.fff") + "," +
-					                TS.ToString().PadLeft(13) + "," + TS.ToString("hh\\:mm\\:ss\\.fff")
+					                (0).ToString().PadLeft(13) + "," + TimeSpan.Zero.ToString("hh\\:mm\\:ss\\.fff") + "," +
+					                TS.ToString().PadLeft(13) + "," + new TimeSpan((long)TS*1000/9).ToString("hh\\:mm\\:ss\\.fff")
 					                + ",0");
 				}
 			}

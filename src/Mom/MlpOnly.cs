@@ -404,7 +404,7 @@ namespace Muxer.Mom
                         {
                             momtxt.WriteLine(
                                  (mlp.major_sync_info != null ? "sync block" : "          ") + "          " +
-                                 ((uint)(mlp.access_unit_length * 2)).ToString().PadLeft(13) + "          " + FPosition.ToString().PadLeft(20) + "          " + new_dts.ToString().PadLeft(13) + "          " + new_dts.ToString("hh:mm:ss") + ":" + new_dts.ToString().PadLeft(13) + "          " + new_dts.ToString("hh:mm:ss") + ":");
+                                 ((uint)(mlp.access_unit_length * 2)).ToString().PadLeft(13) + "          " + FPosition.ToString().PadLeft(20) + "          " + new_dts.ToString().PadLeft(13) + "          " + new TimeSpan((long)new_dts*1000/9).ToString("hh\\:mm\\:ss") + ":" + new_dts.ToString().PadLeft(13) + "          " + new TimeSpan((long)new_dts*1000/9).ToString("hh\\:mm\\:ss") + ":");
                         }
 
                         baR.SkipBytes(1);
@@ -473,7 +473,7 @@ namespace Muxer.Mom
 
                 if (momtxt != null)
                 {
-                   momtxt.WriteLine("    end of sequence          " + 0.ToString().PadLeft(13) + "          " + 0.ToString().PadLeft(20) + "          " + 0.ToString().PadLeft(13) + "          " + 0.ToString("hh:mm:ss") + ":" + new_dts.ToString().PadLeft(13) + "          " + new_dts.ToString("hh:mm:ss") + ":");
+                   momtxt.WriteLine("    end of sequence          " + 0.ToString().PadLeft(13) + "          " + 0.ToString().PadLeft(20) + "          " + 0.ToString().PadLeft(13) + "          " + TimeSpan.Zero.ToString("hh\\:mm\\:ss") + ":" + new_dts.ToString().PadLeft(13) + "          " + new TimeSpan((long)new_dts*1000/9).ToString("hh\\:mm\\:ss") + ":");
                 }
             }
             #endregion
