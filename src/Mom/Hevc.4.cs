@@ -526,10 +526,14 @@ namespace Muxer.Mom
                             hrd_layer_set_idx[i] = unit.bitReader.GetUe();
 
                             // The first HRD set always carries the common parameters. Its flag
-                            // stays 0 here, because it is never read from the stream.
+                            // is set to 1 here, because it is never read from the stream.
                             if (i > 0)
                             {
                                 cprms_present_flag[i] = (byte)unit.bitReader.GetBits(1);
+                            }
+                            else
+                            {
+                                cprms_present_flag[i] = 1;
                             }
 
                             hrd_parameters[i] = new hrd_parameters(unit, cprms_present_flag[i], vps_max_sub_layers_minus1);
