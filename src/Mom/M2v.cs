@@ -215,7 +215,7 @@ namespace Muxer.Mom {
 						break;
 					case 6:
 						FrameRateMultiplier = 1;
-						FrameRateDivisor = 50000;
+						FrameRateDivisor = 50;
 						break;
 					case 7:
 						FrameRateMultiplier = 1001;
@@ -348,8 +348,8 @@ namespace Muxer.Mom {
 			}
 			/// <summary>
 			/// The colour fields are checked only when colour_description is 1. codes 2 and 7
-			/// expect all three values to be 5, the rest expect 1. colour_description is never
-			/// assigned from the stream here, so it stays 0.
+			/// expect all three values to be 5, the rest expect 1. colour_description is copied
+			/// from the first sequence display extension.
 			/// </summary>
 			private void CheckDisplayExtensionParameters(Options options) {
 				switch(video_format) {
@@ -713,6 +713,7 @@ namespace Muxer.Mom {
 							if((loop1.extension_and_user_data0 != null) && (loop1.extension_and_user_data0.extension_data != null) && (loop1.extension_and_user_data0.extension_data.Length > 0) && (loop1.extension_and_user_data0.extension_data[0].sequence_display_extension_list != null) && (loop1.extension_and_user_data0.extension_data[0].sequence_display_extension_list.Count > 0)) {
 								this.display_width = (int)loop1.extension_and_user_data0.extension_data[0].sequence_display_extension_list[0].display_horizontal_size;
 								this.display_height = (int)loop1.extension_and_user_data0.extension_data[0].sequence_display_extension_list[0].display_vertical_size;
+								this.colour_description = loop1.extension_and_user_data0.extension_data[0].sequence_display_extension_list[0].colour_description;
 								this.colour_primaries = loop1.extension_and_user_data0.extension_data[0].sequence_display_extension_list[0].colour_primaries;
 								this.transfer_characteristics = loop1.extension_and_user_data0.extension_data[0].sequence_display_extension_list[0].transfer_characteristics;
 								this.matrix_coefficients = loop1.extension_and_user_data0.extension_data[0].sequence_display_extension_list[0].matrix_coefficients;
@@ -1405,6 +1406,7 @@ namespace Muxer.Mom {
 					frame_centre_vertical_offset[i] = (ushort)bsr.GetBits(16);
 					bsr.GetBits(1);
 				}
+				bsr.M2vNextStartCode();
 			}
 		}
         private class picture_spatial_scalable_extension {
