@@ -698,6 +698,12 @@ namespace Muxer.Mom
 				{
 					bsr.Close();
 				}
+				if (this.progress != null)
+				{
+					bool abortAtEnd;
+					this.progress((int)(offset >> 20), out abortAtEnd, this.ewl);
+					this.ewl = new ErrorWarningList();
+				}
 				pts = this.CalculateTS(frameIndex);
 				// Duration from ticks: (pts - 131070)*1000/9 gives 100 ns TimeSpan ticks. For 1000
 				// units, 75000 ticks gives 8333333, about 0.83 s.
