@@ -693,6 +693,13 @@ namespace Muxer.Mom
 				catch (Exception ex2)
 				{
 					this.ewl.Add(new ExceptionLogItem(true, ex2));
+					// Without a first major sync there is nothing to describe, so the error ends
+					// the analysis; the map writer is closed first.
+					if (this.firstMLPHeader == null)
+					{
+						if (mom != null) mom.Close();
+						throw;
+					}
 				}
 				finally
 				{

@@ -442,6 +442,14 @@ namespace Muxer.Mom
                 catch (Exception ex)
                 {
                     ewl.Add(new ExceptionLogItem(true, ex));
+                    // Without a first major sync there is nothing to describe, so the error
+                    // ends the analysis; the map writers are closed first.
+                    if (firstMLPHeader == null)
+                    {
+                        if (mom != null) mom.Close();
+                        if (momtxt != null) momtxt.Close();
+                        throw;
+                    }
                 }
                 finally
                 {
