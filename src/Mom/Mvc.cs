@@ -314,10 +314,13 @@ namespace Muxer.Mom
           long indexOffset = 0;
           int streamCount = 0;
           bool not_finish;
-          Mvc.video_sequence.frame_info[] gop;
+          Mvc.video_sequence.frame_info[] gop = null;
           do
           {
-            gop = gopsMaker.GetNextGOP(out not_finish);
+            Mvc.video_sequence.frame_info[] nextGop = gopsMaker.GetNextGOP(out not_finish);
+            if (nextGop == null)
+              break;
+            gop = nextGop;
             ++this.GOP_count;
             if (gop[gop.Length - 1].end_of_stream)
               ++streamCount;
@@ -848,6 +851,7 @@ namespace Muxer.Mom
         finally
         {
           bsr.Close();
+          logWriter.Close();
         }
         if (this.progress != null)
         {
