@@ -200,16 +200,16 @@ namespace Muxer.Mom
                 header.FormatChunk.Length = (ulong) BS.GetBits(64);
                 Order.Change(ref header.FormatChunk.Length);
                 // Chunks are skipped until the "fmt " chunk is found. Here the IDs and lengths are
-                // re-read using 4-byte and 32-bit fields, which is narrower than the 16-byte and
-                // 64-bit fields used for the first chunk.
+                // re-read using the same 16-byte and 64-bit fields used for the first chunk. A
+                // length counts the chunk's 24-byte header and is padded to 8 bytes.
                 while (((header.FormatChunk.ID[0].ToString().ToLower() != "f") || (header.FormatChunk.ID[1].ToString().ToLower() != "m")) || ((header.FormatChunk.ID[2].ToString().ToLower() != "t") || (header.FormatChunk.ID[3].ToString().ToLower() != " ")))
                 {
-                    BS.Position += (long) header.FormatChunk.Length;
-                    for (int index = 0; index < 4; index++)
+                    BS.Position += (long) ((header.FormatChunk.Length + 7) & ~7UL) - 24;
+                    for (int index = 0; index < 16; index++)
                     {
                         header.FormatChunk.ID[index] = (char) BS.GetBits(8);
                     }
-                    header.FormatChunk.Length = (uint) BS.GetBits(0x20);
+                    header.FormatChunk.Length = (ulong) BS.GetBits(64);
                     Order.Change(ref header.FormatChunk.Length);
                 }
                 header.FormatCommon.wFormatTag = (ushort) BS.GetBits(0x10);
@@ -320,7 +320,7 @@ namespace Muxer.Mom
                     // instead.
                     if (WavTail - WAVInfo.HeaderSize <= 4294967295)
                     {
-                        WavTail = (long)WAVInfo.DataLength.Length + WAVInfo.HeaderSize;
+                        WavTail = (long)WAVInfo.DataLength.Length - 24 + WAVInfo.HeaderSize;
                     }
                     // The pos + 1 comparison means a single trailing byte does not start a new
                     // portion.
