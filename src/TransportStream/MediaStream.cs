@@ -726,9 +726,11 @@ namespace Muxer.TransportStream
 				{
 					byte val = 0x0a;
 					
+					int tail = 0;
 					if (this is HevcMediaStream)
 					{
 						val = 0x48;
+						tail = 1;
 					}
 					
 					if (this is M2vMediaStream)
@@ -738,25 +740,27 @@ namespace Muxer.TransportStream
 					
 					if (buffer.Length >= 4)
 					{
-						if (!((buffer[buffer.Length - 1] == val) &&
-								(buffer[buffer.Length - 2] == 0x01)))
+						if (!((buffer[buffer.Length - 1 - tail] == val) &&
+								(buffer[buffer.Length - 2 - tail] == 0x01) &&
+								(tail == 0 || buffer[buffer.Length - 1] == 0x01)))
 						{
-							Array.Resize<byte>(ref buffer, buffer.Length + 4);
+							Array.Resize<byte>(ref buffer, buffer.Length + 4 + tail);
 							
-							buffer[buffer.Length - 1] = val;
-							buffer[buffer.Length - 2] = 0x01;
-							buffer[buffer.Length - 3] = 0x00;
-							buffer[buffer.Length - 4] = 0x00;
+							buffer[buffer.Length - 1] = 0x01;
+							buffer[buffer.Length - 1 - tail] = val;
+							buffer[buffer.Length - 2 - tail] = 0x01;
+							buffer[buffer.Length - 3 - tail] = 0x00;
+							buffer[buffer.Length - 4 - tail] = 0x00;
 							
-							frameSize += 4;
+							frameSize += 4 + tail;
 							
 							// PES_packet_length sits in header bytes 4-5; 0 means unbounded and
-							// stays 0, otherwise it grows by the 4 added bytes.
+							// stays 0, otherwise it grows by the added bytes.
 							Int32 PES_packet_length = (buffer[4] << 8) + buffer[5];
 							
 							if (PES_packet_length != 0)
 							{
-								PES_packet_length += 4;
+								PES_packet_length += 4 + tail;
 								
 								buffer[4] = (byte) (PES_packet_length >> 8);
 								buffer[5] = (byte) (PES_packet_length);
