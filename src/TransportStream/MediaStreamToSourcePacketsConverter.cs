@@ -780,7 +780,7 @@ namespace Muxer.TransportStream
 				ulong dif = (ulong) (54000000 - arrival_time_stamp.Pcr / 300 + ms.GetCurrentMOM_PTS() - 131070);
 				if (dif >= 81000)
 				{
-					int A = (int) Math.Round((dif * 300) / (double)arrival_time_stamp.Delta) + 1;
+					int A = (int) Math.Round(((dif - 81000) * 300) / (double)arrival_time_stamp.Delta) + 1;
 					if (A > 1)
 					{
 						delta = Math.Max(A, delta);
@@ -1118,6 +1118,8 @@ namespace Muxer.TransportStream
 
 
 			bool fullPacket = true;
+			byte[] srcBuffer = buffer;
+			int srcIndex = buffer_index;
 
 			// needWrite is 184 after the 4-byte extra header and 4-byte transport header.
 			byte needWrite = (byte)(192 - writed);              //В буфере буфер пакета помещается целиком (192 - это 184 + заголовок пакета) .
@@ -1269,7 +1271,7 @@ namespace Muxer.TransportStream
 				System.Array.Copy(bytes, 0, result, writed, bytes.Length);
 				writed += (byte)bytes.Length;
 				//дозаписываем содержимое адаптацонного поля, данные критичные
-				System.Array.Copy(buffer, buffer_index - needWrite, result, writed, 192 - writed);
+				System.Array.Copy(srcBuffer, srcIndex, result, writed, 192 - writed);
 			}
 
 			// The continuity counter wraps at 16 and advances once for every packet produced.
