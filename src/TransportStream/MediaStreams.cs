@@ -303,9 +303,9 @@ namespace Muxer.TransportStream
 
         public virtual byte GetProfile()
         {
-            // Reads the profile_of_profile_tier_level_general key for every video codec unless
+            // Reads the Profile key for every video codec unless
             // overridden; M2vStreamInfo compares it with 0x4.
-            return this.MesReader.GetByte("profile_of_profile_tier_level_general");
+            return this.MesReader.GetByte("Profile");
         }
 
         public virtual byte GetLevel()
@@ -389,6 +389,11 @@ namespace Muxer.TransportStream
         public HevcStreamInfo(MesReader mes, Boolean isPrimary)
             : base(mes, isPrimary)
         {
+        }
+
+        public override byte GetProfile()
+        {
+            return this.MesReader.GetByte("profile_of_profile_tier_level_general");
         }
         /// <summary>
         /// HEVC uses a fixed rate of 11000 whatever the profile or level.
