@@ -270,16 +270,7 @@ namespace Muxer.TransportStream
                                     primaryVideoStream.stream_entry = ms.GetPlayListStremEntry();
                                     primaryVideoStream.stream_attributes = ms.GetPlayListStreamAttributes();
 
-                                    // Primary video on PID 0x1011 goes to the enhancement-layer
-                                    // list rather than the primary list.
-                                    if (item.PID == 0x1011)
-                                    {
-                                        psvs2.Add(primaryVideoStream);
-                                    }
-                                    else
-                                    {
-                                        psvs.Add(primaryVideoStream);
-                                    }
+                                    psvs.Add(primaryVideoStream);
                                 }
                                 else
                                 {
@@ -393,12 +384,11 @@ namespace Muxer.TransportStream
                 }
             } // foreach(ClipItem ...
 
-            // Only the lists relevant to the current call are non-empty. The IG list is never
-            // copied here, so callers reading Loop_IG_stream from this result receive whatever the
-            // table's default is.
+            // Only the lists relevant to the current call are non-empty.
             return new MoviePlayListFileMPLSPlayListPlayItemSTN_table
             {
                 Loop_primary_video_stream = psvs.ToArray(),
+                Loop_IG_stream = sigs.ToArray(),
                 Loop_primary_audio_stream = psas.ToArray(),
                 Loop_secondary_video_stream = ssvs.ToArray(),
                 Loop_secondary_audio_stream = ssas.ToArray(),
@@ -701,10 +691,14 @@ namespace Muxer.TransportStream
             MediaStreamToSourcePacketsConverter mstspcMin = this.converters[0];
             long bufferSize = this.converters[0].GetMainBufferSize100();
             int i = 0;
-            // Skips leading video converters. If every converter is video, i runs past the end of
-            // the list and indexing throws.
+            // Skips leading video converters. If every converter is video, null is returned.
             while (mstspcMin.IsVideo())
             {
+                if (i + 1 >= this.converters.Count)
+                {
+                    return null;
+                }
+
                 i++;
                 arrival = this.converters[i].GetNextArrival(SPNCount);
                 mstspcMin = this.converters[i];
@@ -823,12 +817,23 @@ namespace Muxer.TransportStream
             MediaStreamToSourcePacketsConverter minArrivalConverter = null;
             if (exceptVideo)
             {
-                // In except-video mode this can return null, and GetPID on null would then throw.
+                // In except-video mode this can return null; no packet is produced then.
                 minArrivalConverter = this.GetNextSourceConverterExceptVideo(SPNCount);
             }
             else
             {
                 minArrivalConverter = this.GetNextSourceConverter(SPNCount);
+            }
+
+            if (minArrivalConverter == null)
+            {
+                currentPID = 0;
+                audioPTS = -1;
+                currentDTS = -1;
+                inFactArrival = 0;
+                dataSize = 0;
+                PES_data_size = 0;
+                return null;
             }
 
             // Remove media stream.
