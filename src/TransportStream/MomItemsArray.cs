@@ -104,7 +104,7 @@ namespace Muxer.TransportStream
                         if (j > 0 && GOPsPTSTable[j - 1] > GOPsPTSTable[j])
                         {
                             if (j > 0)
-                                Array.Resize(ref GOPsPTSTable, j - 1);
+                                Array.Resize(ref GOPsPTSTable, j);
                             else
                                 Array.Resize(ref GOPsPTSTable, 0);
                             break;
@@ -219,8 +219,8 @@ namespace Muxer.TransportStream
             }
             index = FindGOPNumber(PTS, 1, GOPsPTSArray.Length-1);
             // The matched entry is the start of the following GOP, so the GOP that ends here is
-            // index - 1. This PTS is written back as that GOP's start, not the matched end.
-            PTS = GOPsPTSArray[index - 1];
+            // index - 1. This PTS is written back as the matched end of that GOP.
+            PTS = GOPsPTSArray[index];
             return index-1;
         }
 
