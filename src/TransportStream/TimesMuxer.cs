@@ -14,6 +14,7 @@ namespace Muxer.TransportStream
                 case 2: return 24.0;
                 case 3: return 25.0;
                 case 4: return 29.97;
+                case 5: return 30.0;
                 case 6: return 50.0;
                 case 7: return 59.94;
                 case 8: return 60.0;
