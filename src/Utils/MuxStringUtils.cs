@@ -96,9 +96,9 @@ namespace Muxer.Utils
             FileStream stream = new FileStream(FileName, FileMode.CreateNew, FileAccess.Write, FileShare.None);
             for (int i = 0; i < Lines.Length; i++)
             {
-                // Each line ends with a lone '\r' and no '\n'. ReadString splits only on '\n', so
-                // a file written here reads back as one line.
-                byte[] bytes = StringToBytes(Lines[i] + '\r');
+                // Each line ends with "\r\n". ReadString splits on '\n' and removes the trailing
+                // '\r'.
+                byte[] bytes = StringToBytes(Lines[i] + "\r\n");
                 stream.Write(bytes, 0, bytes.Length);
             }
             stream.Close();
