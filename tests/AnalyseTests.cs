@@ -65,6 +65,15 @@ namespace Muxer.Tests
 			if (ac3 != null)
 				Copy(ac3, Path.ChangeExtension(name, ".ac3"));
 			Analyse(stream);
+			byte[] map = EndedMap(stream);
+			// Each record holds its size at byte 2 and its offset at byte 6; the last one ends where the stream ends.
+			Assert.Equal(new FileInfo(stream).Length, Enumerable.Range(0, (map.Length - 7) / 25).Max(i => BitConverter.ToUInt32(map, 9 + i * 25) + BitConverter.ToInt64(map, 13 + i * 25)));
+			string report = Assert.Single(Directory.GetFiles(Path.GetDirectoryName(MESManager.MESManager.GetMOMFileName(stream)), "*.mes"));
+			Assert.NotEqual(0, new FileInfo(report).Length);
+		}
+
+		private static byte[] EndedMap(string stream)
+		{
 			string mom = MESManager.MESManager.GetMOMFileName(stream);
 			Assert.NotNull(mom);
 			byte[] map = File.ReadAllBytes(mom);
@@ -74,8 +83,28 @@ namespace Muxer.Tests
 			// The end record: type 0x20, then zero size, offset and presentation time.
 			Assert.Equal(0x20, map[map.Length - 25]);
 			Assert.All(map.Skip(map.Length - 24).Take(18), b => Assert.Equal(0, b));
-			string report = Assert.Single(Directory.GetFiles(Path.GetDirectoryName(mom), "*.mes"));
-			Assert.NotEqual(0, new FileInfo(report).Length);
+			return map;
+		}
+
+		[Theory]
+		[InlineData("avc.264", 1)]
+		[InlineData("hevc.265", 2)]
+		public void AStreamCutAfterItsLastUnitHeaderIsMappedUpToItsLastWholeGroup(string name, int headerLength)
+		{
+			byte[] whole = File.ReadAllBytes(Path.Combine(data, name));
+			int start = Enumerable.Range(0, whole.Length - 2).Last(i => whole[i] == 0 && whole[i + 1] == 0 && whole[i + 2] == 1);
+			string stream = Path.Combine(temp, name);
+			File.WriteAllBytes(stream, whole.Take(start + 3 + headerLength).ToArray());
+			Analyse(stream);
+			EndedMap(stream);
+		}
+
+		[Fact]
+		public void AFiftyFrameMpeg2StreamLastsAsLongAsItsFrames()
+		{
+			string stream = Copy("m2v-50.m2v", "m2v-50.m2v");
+			Analyse(stream);
+			Assert.Contains("DURATION 00:00:00.060", File.ReadAllLines(MESManager.MESManager.GetMESFileName(stream)));
 		}
 
 		[Fact]
