@@ -60,32 +60,32 @@ namespace Muxer.BitStream
         {
             try
             {
-                int num2;
-                long num = 0L;
+                int left;
+                long value = 0L;
                 // Fast path, used only when aligned and Count is a multiple of 8: whole bytes are
                 // read at once.
                 if ((this.FBitIndex == 8) && ((Count & 7) == 0))
                 {
-                    for (num2 = Count >> 3; num2 > 0; num2--)
+                    for (left = Count >> 3; left > 0; left--)
                     {
-                        num = (num << 8) | this.FBuffer[this.FByteIndex];
+                        value = (value << 8) | this.FBuffer[this.FByteIndex];
                         this.FByteIndex++;
                         // At the array end the byte index stays at the end and the missing bytes
                         // read as 0.
                         if (this.FByteIndex >= this.FBuffer.Length)
                         {
-                            return num << ((num2 - 1) << 3);
+                            return value << ((left - 1) << 3);
                         }
                     }
-                    return num;
+                    return value;
                 }
                 // Counts over 64 shift early bits out of the long.
-                for (num2 = Count; num2 > 0; num2--)
+                for (left = Count; left > 0; left--)
                 {
-                    long num3 = this.Get1Bit();
-                    num = (num << 1) | num3;
+                    long bit = this.Get1Bit();
+                    value = (value << 1) | bit;
                 }
-                return num;
+                return value;
             }
             catch (IndexOutOfRangeException)
             {
@@ -112,7 +112,7 @@ namespace Muxer.BitStream
                 return 0L;
             }
             // The bit at position FBitIndex-1 is masked out and shifted down to 0 or 1.
-            long lee = ((long) (this.FBuffer[this.FByteIndex] & this.Masks[this.FBitIndex - 1])) >> (this.FBitIndex - 1);
+            long bit = ((long) (this.FBuffer[this.FByteIndex] & this.Masks[this.FBitIndex - 1])) >> (this.FBitIndex - 1);
             this.FBitIndex--;
             if (this.FBitIndex == 0)
             {
@@ -122,10 +122,10 @@ namespace Muxer.BitStream
                 {
                     // When the byte that was just finished is the last in the buffer, the bit read
                     // is still returned.
-                    return lee;
+                    return bit;
                 }
             }
-            return lee;
+            return bit;
         }
 
         public int GetByteIndex()

@@ -35,12 +35,12 @@ namespace Muxer.Mom {
   
   [MethodImpl(MethodImplOptions.NoInlining)]
   private ulong GetBufferBits(byte count) {
-   ulong num;
+   ulong value;
    if (((checked((this.bufferPos * 8)) + this.bufferPosAdditional) + count) >= (this.buffer.Length * 8)) {
     throw new UeofException();
    }
    if ((count <= (8 - this.bufferPosAdditional))) {
-    num = (ulong)unchecked((byte)((this.buffer[this.bufferPos] << this.bufferPosAdditional)) >> (8 - (count & 0x1f)));
+    value = (ulong)unchecked((byte)((this.buffer[this.bufferPos] << this.bufferPosAdditional)) >> (8 - (count & 0x1f)));
     this.bufferPosAdditional = unchecked((byte)(this.bufferPosAdditional + count));
     if ((this.bufferPosAdditional == 8)) {
      this.bufferPos++;
@@ -48,11 +48,11 @@ namespace Muxer.Mom {
     }
    } else {
     count = unchecked((byte)(count - unchecked((byte)(8 - this.bufferPosAdditional))));
-    num = (byte)(this.buffer[this.bufferPos] << this.bufferPosAdditional);
+    value = (byte)(this.buffer[this.bufferPos] << this.bufferPosAdditional);
     if ((count >= this.bufferPosAdditional)) {
-     num = num << (count - this.bufferPosAdditional);
+     value = value << (count - this.bufferPosAdditional);
     } else {
-     num = num >> (this.bufferPosAdditional - count);
+     value = value >> (this.bufferPosAdditional - count);
     }
     this.bufferPos++;
     while ((count >= 8)) {
@@ -60,13 +60,13 @@ namespace Muxer.Mom {
       throw new UeofException();
      }
      count = unchecked((byte)(count - 8));
-     num |= checked((ulong)this.buffer[this.bufferPos] << count);
+     value |= checked((ulong)this.buffer[this.bufferPos] << count);
      this.bufferPos++;
     }
-    num |= (ulong)this.buffer[this.bufferPos] >> (8 - (count & 0x1f));
+    value |= (ulong)this.buffer[this.bufferPos] >> (8 - (count & 0x1f));
     this.bufferPosAdditional = count;
    }
-   return num;
+   return value;
   }
   
   [MethodImpl(MethodImplOptions.NoInlining)]
@@ -96,17 +96,17 @@ namespace Muxer.Mom {
   public ulong GetUe() {
    // Counts leading zero bits up to the first 1. A run of zeros to the end of the data ends with
    // UeofException.
-   int num = 0;
+   int leadingZeros = 0;
    while ((this.GetBits(1) != 1UL)) {
-    num = checked(num + 1);
+    leadingZeros = checked(leadingZeros + 1);
    }
-   if ((num == 0)) {
+   if ((leadingZeros == 0)) {
     return 0L;
    }
    // Exp-Golomb: the value is 2^n-1 plus the next n bits. Example: 00101 gives n=2, 3+01=4. The
    // int shift limits n to below 31.
-   ulong num2 = unchecked((ulong)(1 << num) - 1UL);
-   return unchecked((num2 + this.GetBits(unchecked(((byte) num)))));
+   ulong prefix = unchecked((ulong)(1 << leadingZeros) - 1UL);
+   return unchecked((prefix + this.GetBits(unchecked(((byte) leadingZeros)))));
   }
   
   [MethodImpl(MethodImplOptions.NoInlining)]
@@ -140,25 +140,25 @@ namespace Muxer.Mom {
   public void SkipBits(int bitsCount) {
    // Splits the skip into whole bytes and leftover bits, carrying a byte when the leftover plus
    // the current offset reaches 8. Example: offset 6 with a skip of 5 gives +1 byte, offset 3.
-   int num2 = unchecked((bitsCount / 8));
-   int num = unchecked((bitsCount % 8));
-   int num5 = unchecked((this.bufferPosAdditional + num));
-   if ((num5 >= 8)) {
-    num2 = checked(num2 + 1);
-    num = unchecked((this.bufferPosAdditional + num - 8));
+   int wholeBytes = unchecked((bitsCount / 8));
+   int leftoverBits = unchecked((bitsCount % 8));
+   int bitOffset = unchecked((this.bufferPosAdditional + leftoverBits));
+   if ((bitOffset >= 8)) {
+    wholeBytes = checked(wholeBytes + 1);
+    leftoverBits = unchecked((this.bufferPosAdditional + leftoverBits - 8));
    } else {
-    num = num5;
+    leftoverBits = bitOffset;
    }
-   int bufferPos = checked(this.bufferPos + num2);
-   int num8 = unchecked((num != 0 ? 1 : 0));
-   int num3 = unchecked(bufferPos + num8);
+   int bufferPos = checked(this.bufferPos + wholeBytes);
+   int partialByte = unchecked((leftoverBits != 0 ? 1 : 0));
+   int lastByte = unchecked(bufferPos + partialByte);
    // The position is left unchanged when the target byte, or the partial byte it starts in, lies
    // past the array.
-   if ((num3 >= this.buffer.Length)) {
+   if ((lastByte >= this.buffer.Length)) {
     throw new UeofException();
    }
    this.bufferPos = bufferPos;
-   this.bufferPosAdditional = unchecked(((byte) num));
+   this.bufferPosAdditional = unchecked(((byte) leftoverBits));
   }
   
   // Properties

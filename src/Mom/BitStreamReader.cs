@@ -11,7 +11,7 @@ namespace Muxer.Mom {
   // Methods
   [MethodImpl(MethodImplOptions.NoInlining)]
   private ulong GetBufferBits(byte count) {
-   ulong num;
+   ulong value;
    if (this.bufferPos >= this.maxBufferPos) {
     throw new UeofException();
    }
@@ -19,7 +19,7 @@ namespace Muxer.Mom {
    // shift keeps the top count bits. Example: with 3 bits consumed, reading 2 returns bits 4 and 5
    // of the byte.
    if ((count <= (8 - this.bufferPosAdditional))) {
-    num = (ulong)unchecked((byte)((this.buffer[this.bufferPos] << this.bufferPosAdditional)) >> (8 - (count & 0x1f)));
+    value = (ulong)unchecked((byte)((this.buffer[this.bufferPos] << this.bufferPosAdditional)) >> (8 - (count & 0x1f)));
     this.bufferPosAdditional = unchecked((byte)(this.bufferPosAdditional + count));
     if ((this.bufferPosAdditional == 8)) {
      this.bufferPos++;
@@ -28,13 +28,13 @@ namespace Muxer.Mom {
    } else {
     // From here on, count holds the bits still needed after the rest of the current byte is used.
     count = unchecked((byte)(count - unchecked((byte)(8 - this.bufferPosAdditional))));
-    num = (byte)(this.buffer[this.bufferPos] << this.bufferPosAdditional);
+    value = (byte)(this.buffer[this.bufferPos] << this.bufferPosAdditional);
     if ((count >= this.bufferPosAdditional)) {
      // Puts the remainder of the current byte at the top of the result, in the position it has in
      // the final count-bit value.
-     num = num << (count - this.bufferPosAdditional);
+     value = value << (count - this.bufferPosAdditional);
     } else {
-     num = num >> (this.bufferPosAdditional - count);
+     value = value >> (this.bufferPosAdditional - count);
     }
     this.bufferPos++;
     while ((count >= 8)) {
@@ -42,7 +42,7 @@ namespace Muxer.Mom {
       throw new UeofException();
      }
      count = unchecked((byte)(count - 8));
-     num |= checked((ulong)this.buffer[this.bufferPos] << count);
+     value |= checked((ulong)this.buffer[this.bufferPos] << count);
      this.bufferPos++;
     }
     // Checked only when count is nonzero, so a read that ends exactly on a byte boundary at the
@@ -50,10 +50,10 @@ namespace Muxer.Mom {
     if (((count != 0) && (this.bufferPos >= this.maxBufferPos))) {
      throw new UeofException();
     }
-    num |= (ulong)this.buffer[this.bufferPos] >> (8 - (count & 0x1f));
+    value |= (ulong)this.buffer[this.bufferPos] >> (8 - (count & 0x1f));
     this.bufferPosAdditional = count;
    }
-   return num;
+   return value;
   }
   
   [MethodImpl(MethodImplOptions.NoInlining)]
@@ -66,9 +66,9 @@ namespace Muxer.Mom {
     this.buffer[i] = this.buffer[(65536 + i)];
    }
    // Count 0x10000 fills slots 8..0x10007 exactly.
-   int num2 = this.stream.Read(this.buffer, 8, 0x10000);
+   int bytesRead = this.stream.Read(this.buffer, 8, 0x10000);
    this.bufferPos -= 0x10000;
-   this.maxBufferPos = ((this.maxBufferPos < 0x10008) ? (this.maxBufferPos - 0x10000) : (num2 + 8));
+   this.maxBufferPos = ((this.maxBufferPos < 0x10008) ? (this.maxBufferPos - 0x10000) : (bytesRead + 8));
   }
   
   [MethodImpl(MethodImplOptions.NoInlining)]
@@ -76,8 +76,8 @@ namespace Muxer.Mom {
    this.buffer = new byte[0x10008];
    this.maxBufferPos = 0x10008;
    this.stream = stream;
-   int num = stream.Read(this.buffer, 0, 0x10008);
-   this.maxBufferPos = num;
+   int bytesRead = stream.Read(this.buffer, 0, 0x10008);
+   this.maxBufferPos = bytesRead;
   }
   
   [MethodImpl(MethodImplOptions.NoInlining)]
@@ -110,21 +110,21 @@ namespace Muxer.Mom {
     }
    }
    while (true) {
-    // Stops at maxBufferPos-3 so buffer[num+2] stays in range. The 0x10000 cap lets a match that
+    // Stops at maxBufferPos-3 so buffer[pos+2] stays in range. The 0x10000 cap lets a match that
     // straddles the refill boundary be found after resetBuffer carries the last 8 bytes over.
-    int num2 = Math.Min((this.maxBufferPos - 3), 0x10000);
-    int num = this.bufferPos;
-    while ((num <= num2)) {
-     if ((((this.buffer[num] == 0) && (this.buffer[(num + 1)] == 0)) && (this.buffer[(num + 2)] == 1))) {
-      this.bufferPos = num;
+    int lastStart = Math.Min((this.maxBufferPos - 3), 0x10000);
+    int pos = this.bufferPos;
+    while ((pos <= lastStart)) {
+     if ((((this.buffer[pos] == 0) && (this.buffer[(pos + 1)] == 0)) && (this.buffer[(pos + 2)] == 1))) {
+      this.bufferPos = pos;
       if ((this.bufferPos >= 0x10000)) {
        this.resetBuffer();
       }
       return;
      }
-     num = checked(num + 1);
+     pos = checked(pos + 1);
     }
-    this.bufferPos = num;
+    this.bufferPos = pos;
     // Fewer than three bytes remain, so no start code can follow. The position is forced to the
     // end.
     if (((this.bufferPos + 2) >= this.maxBufferPos)) {
@@ -223,9 +223,9 @@ namespace Muxer.Mom {
     } else {
      this.stream.Position = value;
      this.bufferInFileOffset = value;
-     int num = this.stream.Read(this.buffer, 0, 0x10008);
+     int bytesRead = this.stream.Read(this.buffer, 0, 0x10008);
      this.bufferPos = 0;
-     this.maxBufferPos = num;
+     this.maxBufferPos = bytesRead;
     }
    }
   }

@@ -14,15 +14,15 @@ namespace Muxer.Utils
         public static string SepareteStr(string inp_str)
         {
             string str = "";
-            int num = 0;
+            int digits = 0;
             for (int i = inp_str.Length - 1; i >= 0; i--)
             {
                 str = inp_str[i].ToString() + str;
-                num++;
-                if ((num == 3) && (i != 0))
+                digits++;
+                if ((digits == 3) && (i != 0))
                 {
                     str = "," + str;
-                    num = 0;
+                    digits = 0;
                 }
             }
             return str;
@@ -30,7 +30,7 @@ namespace Muxer.Utils
 
         public static int GetCount(string original, string symbol, int length)
         {
-            int num = 0;
+            int count = 0;
             try
             {
                 for (int i = 0; i < length; i++)
@@ -39,10 +39,10 @@ namespace Muxer.Utils
                     // 0 is not counted because the test is > 0.
                     if (original.IndexOf(symbol, i, symbol.Length) > 0)
                     {
-                        num++;
+                        count++;
                     }
                 }
-                return num;
+                return count;
             }
             catch
             {
@@ -138,38 +138,38 @@ namespace Muxer.Utils
         public static int ReadString(FileStream F, ref string Value)
         {
             char ch;
-            int num = -1;
+            int length = -1;
             Value = "";
             byte[] buffer = new byte[1];
             do
             {
                 ch = '\0';
-                int num2 = F.Read(buffer, 0, 1);
+                int bytesRead = F.Read(buffer, 0, 1);
                 ch = (char) buffer[0];
-                if (num2 < 1)
+                if (bytesRead < 1)
                 {
                     break;
                 }
                 if (ch == '\n')
                 {
-                    if (num == -1)
+                    if (length == -1)
                     {
                         // An empty line still returns 1 so callers do not treat it as end of
                         // stream. The count returned for lines with text includes a trailing '\r'
                         // that is then removed.
-                        num = 1;
+                        length = 1;
                     }
                     if ((Value.Length > 0) && (Value[Value.Length - 1] == '\r'))
                     {
                         SetLength(Value, out Value, Value.Length - 1);
                     }
-                    return num;
+                    return length;
                 }
-                if (num == -1)
+                if (length == -1)
                 {
-                    num = 0;
+                    length = 0;
                 }
-                num++;
+                length++;
                 Value = Value + ch.ToString();
             }
             while (ch != '\n');
@@ -177,7 +177,7 @@ namespace Muxer.Utils
             {
                 SetLength(Value, out Value, Value.Length - 1);
             }
-            return num;
+            return length;
         }
 
         /// <summary>
@@ -197,7 +197,7 @@ namespace Muxer.Utils
         {
             string str = Path.GetFileName(fileName);
             string extension = Path.GetExtension(fileName);
-            int num = 0;
+            int number = 0;
             // Names of four characters or fewer give 0. A name that is not a number after its
             // extension is removed, e.g. "abc.m2ts", also gives 0.
             if (str.Length > 4)
@@ -205,18 +205,18 @@ namespace Muxer.Utils
                 try
                 {
                     SetLength(str, out str, str.Length - extension.Length);
-                    num = int.Parse(str);
+                    number = int.Parse(str);
                 }
                 catch
                 {
-                    num = 0;
+                    number = 0;
                 }
             }
             else
             {
                 return 0;
             }
-            return num;
+            return number;
         }
 
         /// <summary>
