@@ -34,8 +34,8 @@ namespace Muxer.TransportStream
             int from = bw.Length;
             // The length byte counts only the bytes after itself and is filled in at WriteSize.
             bw.ReserveSize("adap_length", 1);
-            // A length of 1 still writes the flags byte but no fill; 0 writes only the length
-            // byte.
+            // length is the whole field's size, its length byte included, as the packet writers
+            // expect; a length of 1 or 0 writes only the length byte.
             if (length > 1)
             {
                 bw.SetBits(0, 3);   //дискрипторы не используются
