@@ -544,7 +544,9 @@ namespace Muxer.IndexTable {
             foreach (var item in this.Entries)
             {
                 // First pass writes only the fixed entry headers. Each one reserves its own data
-                // address, so all headers come before any data block.
+                // address, so all headers come before any data block. An entry with ID1 3 and ID2 1
+                // that has Disc_Info gets its Data rebuilt from Disc_Info first, so that its header
+                // gives the rebuilt length.
                 if ((item.ID1 == 3) && (item.ID2 == 1) && (item.Disc_Info != null))
                 {
                     item.Data = item.Disc_Info.ToArray();
@@ -559,17 +561,6 @@ namespace Muxer.IndexTable {
             // the address reserved under the matching ID1_ID2 key.
             foreach (var item in this.Entries)
             {
-                // An entry with ID1 3 and ID2 1 that has Disc_Info gets its Data rebuilt from
-                // Disc_Info right before its bytes are appended. Otherwise Data is used as it
-                // stands.
-                if ((item.ID1 == 3)
-                    && (item.ID2 == 1)
-                    && (item.Disc_Info != null)
-                    )
-                {
-                    item.Data = item.Disc_Info.ToArray();
-                }
-
                 // The key must match the one built in ExtensionDataEntry.Mux. Two entries with the
                 // same ID1 and ID2 share a key.
                 bw.WriteAddress(@"data_start_address_for_entry_" + item.ID1.ToString() + "_" + item.ID2.ToString(), StartPos);
