@@ -803,28 +803,18 @@ namespace Muxer.TransportStream
             frameSize = 0;
             end_of_frame = false;
             endOfGOP = false;
-            if (this.converters.Count == 0)
-            {
-                currentPID = 0;
-                audioPTS = -1;
-                currentDTS = -1;
-                inFactArrival = 0;
-                dataSize = 0;
-                PES_data_size = 0;
-                return null;
-            }
-
             MediaStreamToSourcePacketsConverter minArrivalConverter = null;
             if (exceptVideo)
             {
                 // In except-video mode this can return null; no packet is produced then.
                 minArrivalConverter = this.GetNextSourceConverterExceptVideo(SPNCount);
             }
-            else
+            else if (this.converters.Count != 0)
             {
                 minArrivalConverter = this.GetNextSourceConverter(SPNCount);
             }
 
+            // With no converter left, or only video ones in except-video mode, there is no packet.
             if (minArrivalConverter == null)
             {
                 currentPID = 0;
