@@ -108,6 +108,20 @@ namespace Muxer.Tests
 		}
 
 		[Fact]
+		public void ADtsStreamWhoseExtensionCarriesTheLosslessAssetIsReportedAsMasterAudio()
+		{
+			byte[] core = File.ReadAllBytes(Path.Combine(data, "dts.dts"));
+			// After the first 1884-byte core frame: a 9-byte extension substream header (no static
+			// fields, header size 8 + 1, substream size 15 + 1), then the lossless asset's sync word.
+			byte[] extension = { 0x64, 0x58, 0x20, 0x25, 0x00, 0x01, 0x00, 0x01, 0xE0, 0x41, 0xA2, 0x95, 0x47, 0, 0, 0 };
+			string stream = Path.Combine(temp, "xll.dts");
+			File.WriteAllBytes(stream, core.Take(1884).Concat(extension).Concat(core.Skip(1884)).ToArray());
+			Analyse(stream);
+			string report = Assert.Single(Directory.GetFiles(Path.GetDirectoryName(MESManager.MESManager.GetMOMFileName(stream)), "*.mes"));
+			Assert.Contains("DTS_Extension  DTS-HD Master Audio", File.ReadAllLines(report));
+		}
+
+		[Fact]
 		public void TheAnalyserFollowsTheExtensionAndTheStartOfTheFile()
 		{
 			Assert.IsType<Dts>(MainForm.CreateAnalyser(Copy("dts.dts", "core.dts")));

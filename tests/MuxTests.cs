@@ -22,8 +22,9 @@ namespace Muxer.Tests
 
 		/// <summary>
 		/// A clip info of application type 8 (CPI and program info in its extension data, an ATC
-		/// delta), a playlist whose play item has a PG stream and whose extension data has every
-		/// block, a BD-J object naming playlist "12", the index table and the movie object.
+		/// delta), a playlist whose play item has a PG stream of a sub-clip (entry type 4) and whose
+		/// extension data has every block, a second playlist with only PiP and static metadata, a
+		/// BD-J object naming playlist "12", the index table and the movie object.
 		/// </summary>
 		private static MuxerProject NewProject()
 		{
@@ -32,7 +33,6 @@ namespace Muxer.Tests
 			Clpi clpi = new Clpi();
 			clpi.file_index = 1;
 			clpi.clip_info.application_type = 8;
-			clpi.clip_info.is_ATC_delta = true;
 			clpi.clip_info.Add_ATC_Delta(90000, 2);
 			clpi.extensionData.ProgramInfo = new ProgramInfo();
 			project.ClipInfos = new[] { clpi };
@@ -42,6 +42,11 @@ namespace Muxer.Tests
 			MoviePlayListFileMPLSPlayListPlayItem item = new MoviePlayListFileMPLSPlayListPlayItem();
 			item.Clip_Information_file_name = "00001";
 			item.STN_table.Loop_PG_textST_stream = new[] { new MoviePlayListFileMPLSPlayListPlayItemSTN_tablePG_textST_stream() };
+			MoviePlayListFileMPLSPlayListPlayItemSTN_tableStream_entry entry = item.STN_table.Loop_PG_textST_stream[0].stream_entry;
+			entry.type = MoviePlayListFileMPLSPlayListPlayItemSTN_tableStream_entry.StreamEntryType.set4;
+			entry.ref_to_SubPath_id = 1;
+			entry.ref_to_subClip_entry_id = 2;
+			entry.ref_to_stream_PID_of_subClip = 0x1200;
 			mpls.PlayList.Loop_PlayItem = new[] { item };
 			MoviePlayListFileMPLSPlayListSubPath subPath = new MoviePlayListFileMPLSPlayListSubPath();
 			subPath.Loop_SubPlayItem = new[] { new MoviePlayListFileMPLSPlayListSubPathSubPlayItem() };
@@ -53,7 +58,11 @@ namespace Muxer.Tests
 			mpls.ExtensionData.STNTable = new[] { new STN_table_SS() };
 			mpls.ExtensionData.subPathes = new[] { subPath };
 			mpls.ExtensionData.staticMetadata = hdr;
-			project.MoviePlayLists = new[] { mpls };
+			MoviePlayListFileMPLS pipAndHdr = new MoviePlayListFileMPLS();
+			pipAndHdr.file_index = 13;
+			pipAndHdr.ExtensionData.pip_metadata = pip;
+			pipAndHdr.ExtensionData.staticMetadata = hdr;
+			project.MoviePlayLists = new[] { mpls, pipAndHdr };
 
 			Muxer.BDJO.BDJO bdjo = new Muxer.BDJO.BDJO();
 			bdjo.file_index = 1;
@@ -108,6 +117,11 @@ namespace Muxer.Tests
 			Assert.Contains(text, Encoding.ASCII.GetString(f));
 		}
 
+		private static void AssertContains(byte[] f, params byte[] bytes)
+		{
+			AssertContains(f, Encoding.ASCII.GetString(bytes));
+		}
+
 		[Fact]
 		public void MuxWritesTheDiscFolderTwice()
 		{
@@ -116,7 +130,7 @@ namespace Muxer.Tests
 				form.Show();
 				form.Project = NewProject();
 				Assert.True(form.MuxInto(folder));
-				string[] names = { "CLIPINF/00001.clpi", "PLAYLIST/00012.mpls", "JAR/00001.bdjo", "index.bdmv", "MovieObject.bdmv" };
+				string[] names = { "CLIPINF/00001.clpi", "PLAYLIST/00012.mpls", "JAR/00001.bdjo", "index.bdmv", "MovieObject.bdmv", "PLAYLIST/00013.mpls" };
 				byte[][] first = names.Select(n => File.ReadAllBytes(Path.Combine(folder, "BDMV", n))).ToArray();
 				foreach (string n in names)
 					Assert.Equal(File.ReadAllBytes(Path.Combine(folder, "BDMV", n)), File.ReadAllBytes(Path.Combine(folder, "Disc", "BDMV", n)));
@@ -134,6 +148,9 @@ namespace Muxer.Tests
 				Assert.Equal(Word(mpls, 12), Word(mpls, 8) + 12 + Word(mpls, Word(mpls, 8) + 10, 2));
 				Assert.Equal("00001M2TS", Encoding.ASCII.GetString(mpls, Word(mpls, 8) + 12, 9));
 				AssertExtensionData(mpls, Word(mpls, 16), 4);
+				// Length 9, type 4, sub-path 1, sub-clip entry 2, sub-clip PID 0x1200.
+				AssertContains(mpls, 9, 4, 1, 2, 0x12, 0);
+				AssertExtensionData(first[5], Word(first[5], 16), 2);
 
 				byte[] bdjo = first[2];
 				Assert.Equal("BDJO", Encoding.ASCII.GetString(bdjo, 0, 4));

@@ -144,6 +144,10 @@ namespace Muxer.Tests
 				coding = form.Grid.SelectedGridItem.Parent;
 				Assert.Equal("stream_coding_type", Label(form.Grid.SelectedGridItem));
 				Assert.Equal(new[] { "stream_coding_type", "video_format", "frame_rate", "aspect_ration", "cc_flag", "cri_present_flag", "HDR10plus_present_flag", "color_space", "dynamic_range_type", "isrc" }, Labels(coding));
+
+				Edit(Row(coding, "stream_coding_type"), "0x20 (MPEG-4 MVC stereo video stream for Primary / Secondary video)");
+				coding = form.Grid.SelectedGridItem.Parent;
+				Assert.Equal(new[] { "stream_coding_type", "video_format", "frame_rate", "aspect_ration", "cc_flag", "number_of_offset_sequences", "isrc" }, Labels(coding));
 			}
 		}
 

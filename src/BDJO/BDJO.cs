@@ -557,8 +557,7 @@ namespace Muxer.BDJO
         }
 
         /// <summary>
-        /// Reads 32 bits and then moves back to the start, matching the save and restore that Mux
-        /// does.
+        /// Reads 32 bits and then moves back to the start.
         /// </summary>
         private void parseKeyInterestTable(BitStream.BitStream bitReader, KeyInterestTable table)
         {

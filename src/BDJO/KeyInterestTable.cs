@@ -35,10 +35,6 @@ namespace Muxer.BDJO
 
         public void Mux(MyBitWriter bw)
         {
-            // The writer's byte index is saved here and restored after the 32 bits, and the parser
-            // does the same, so this table is treated as a fixed block rather than as a sized
-            // section.
-            bw.StoreByteIndex();
             // The bit order below must match parseKeyInterestTable exactly, because each flag is
             // known only by its position.
             bw.SetBits(m_VK_PLAY ? 1 : 0, 1);
@@ -54,7 +50,6 @@ namespace Muxer.BDJO
             bw.SetBits(m_VK_PG_TEXTST_ENABLE_DISABLE ? 1 : 0, 1);
             // 11 flags plus 21 reserved bits fill exactly 4 bytes.
             bw.SetBits(0, 21);
-            bw.RestoreByteIndex();
         }
     }
 }

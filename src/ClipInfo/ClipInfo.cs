@@ -166,15 +166,15 @@ namespace Muxer.ClipInfo
 
 		/// <summary>
 		/// Entries are keyed by the following clip id as five digits, so 12 becomes "00012".
-		/// Returns true when an existing entry was updated and false when one was appended. The
-		/// flag is set only when the array was null.
+		/// Returns true when an existing entry was updated and false when one was appended. Either
+		/// way is_ATC_delta is set, so Mux writes the entries.
 		/// </summary>
 		public bool Add_ATC_Delta (uint ATC_delta_value, uint following_ClipID)
 		{
 			if (this.atc_delta_entries == null) {
 				this.atc_delta_entries = new ATC_delta[0];
-				this.is_ATC_delta = true;
 			}
+			this.is_ATC_delta = true;
 
 			foreach (ATC_delta ATC_delta_entry in this.atc_delta_entries) {
 				if (ATC_delta_entry.following_Clip_Information_file_name == following_ClipID.ToString ("00000")) {

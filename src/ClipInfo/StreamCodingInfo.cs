@@ -173,7 +173,7 @@ namespace Muxer.ClipInfo
 			}
 		}
 		[PropertyOrder(20)]
-		[DynamicPropertyFilter("stream_coding_type", "0x02,0x1B,0xEA,0x24")]
+		[DynamicPropertyFilter("stream_coding_type", "0x02,0x1B,0xEA,0x20,0x24")]
 		[TypeConverter(typeof(EnumTypeConverter))]
 		public VideoFormat video_format
 		{
@@ -187,7 +187,7 @@ namespace Muxer.ClipInfo
 			}
 		}
 		[PropertyOrder(30)]
-		[DynamicPropertyFilter("stream_coding_type", "0x02,0x1B,0xEA,0x24")]
+		[DynamicPropertyFilter("stream_coding_type", "0x02,0x1B,0xEA,0x20,0x24")]
 		[TypeConverter(typeof(EnumTypeConverter))]
 		public FrameRate frame_rate
 		{
@@ -201,7 +201,7 @@ namespace Muxer.ClipInfo
 			}
 		}
 		[PropertyOrder(40)]
-		[DynamicPropertyFilter("stream_coding_type", "0x02,0x1B,0xEA,0x24")]
+		[DynamicPropertyFilter("stream_coding_type", "0x02,0x1B,0xEA,0x20,0x24")]
 		[TypeConverter(typeof(EnumTypeConverter))]
 		public AspectRatio aspect_ration
 		{
@@ -215,7 +215,7 @@ namespace Muxer.ClipInfo
 			}
 		}
 		[PropertyOrder(50)]
-		[DynamicPropertyFilter("stream_coding_type", "0x02,0x1B,0xEA,0x24")]
+		[DynamicPropertyFilter("stream_coding_type", "0x02,0x1B,0xEA,0x20,0x24")]
 		public bool cc_flag
 		{
 			get

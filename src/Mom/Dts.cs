@@ -20,6 +20,18 @@ namespace Muxer.Mom
 			// reported while loading.
 			return (int)(InFile.Length >> 20);
 		}
+		/// <summary>
+		/// The number of channels in a speaker mask: each bit is one speaker, and the bits of
+		/// speaker pairs (0xAE66) count twice.
+		/// </summary>
+		internal static int CountMaskChannels(int mask)
+		{
+			int channels = 0;
+			for (int bit = 0; bit < 16; bit++)
+				channels += ((mask >> bit) & 1) * (((0xAE66 >> bit) & 1) + 1);
+			return channels;
+		}
+
 		private void OnProgress(int value, out bool abort, ErrorWarningList ewl)
 		{
 			abort = false;
@@ -93,9 +105,9 @@ namespace Muxer.Mom
 					mes_file.WriteLine("DTS_Extension  Отсутствует");
 				else
 					if (audio.firstDTSExtensionHeader.SyncWord == 0x41A29547)
-						mes_file.WriteLine("DTS_Extension  DTS-HD High-Resolution");
-					else
 						mes_file.WriteLine("DTS_Extension  DTS-HD Master Audio");
+					else
+						mes_file.WriteLine("DTS_Extension  DTS-HD High-Resolution");
 
 				mes_file.WriteLine("----------------------------------------------------------------------------");
 				mes_file.WriteLine("   Значение        Параметры аудиопотока");
@@ -449,7 +461,10 @@ namespace Muxer.Mom
 						nNumMixOutCh = new int[nuNumMixOutConfigs];
 
 						for (int ns = 0; ns < nuNumMixOutConfigs; ns++)
+						{
 							nNumMixOutChBits[ns] = (int)BS.GetBits((byte)nuBits4MixOutMask);
+							nNumMixOutCh[ns] = CountMaskChannels(nNumMixOutChBits[ns]);
+						}
 					}
 				}
 

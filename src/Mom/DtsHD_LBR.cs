@@ -186,6 +186,7 @@ namespace Muxer.Mom
                         for (int ns = 0; ns < nuNumMixOutConfigs; ns++)
                         {
                             nuMixOutChMask[ns] = (int)BS.GetBits((byte)nuBits4MixOutMask);
+                            nNumMixOutChCounts[ns] = Dts.CountMaskChannels(nuMixOutChMask[ns]);
                         }
                     }
                 }

@@ -73,7 +73,9 @@ namespace Muxer.Mom
                     num_windows = (byte)unit.bitReader.GetBits(2);
                     HDR10PlusWindows = new HDR10PlusWindow[num_windows];
 
-                    for (int window = 0; window < num_windows; window++)
+                    // Window 0 is the whole picture and carries no window parameters, so its slot
+                    // stays null.
+                    for (int window = 1; window < num_windows; window++)
                     {
                         HDR10PlusWindows[window] = new HDR10PlusWindow(unit);
                     }
@@ -97,42 +99,39 @@ namespace Muxer.Mom
                                 targeted_system_display_actual_peak_luminance[row, col] = (int)unit.bitReader.GetBits(4);
                             }
                         }
+                    }
 
-                        // The per-window scene statistics are read only inside the
-                        // targeted-display flag branch. When that flag is 0 these arrays stay
-                        // null.
-                        maxscl = new int[num_windows, 3];
-                        average_maxrgb = new int[num_windows];
-                        num_distribution_maxrgb_percentiles = new int[num_windows];
-                        // There are 16 slots because the percentile count is a 4-bit value, 0..15,
-                        // so every index stays in range.
-                        distribution_maxrgb_percentages = new int[num_windows, 16];
-                        distribution_maxrgb_percentiles = new int[num_windows, 16];
-                        fraction_bright_pixels = new int[num_windows];
+                    // The per-window scene statistics follow whatever the targeted-display
+                    // flag is.
+                    maxscl = new int[num_windows, 3];
+                    average_maxrgb = new int[num_windows];
+                    num_distribution_maxrgb_percentiles = new int[num_windows];
+                    // There are 16 slots because the percentile count is a 4-bit value, 0..15,
+                    // so every index stays in range.
+                    distribution_maxrgb_percentages = new int[num_windows, 16];
+                    distribution_maxrgb_percentiles = new int[num_windows, 16];
+                    fraction_bright_pixels = new int[num_windows];
 
-                        for (int window = 0; window < num_windows; window++)
+                    for (int window = 0; window < num_windows; window++)
+                    {
+                        for (int i = 0; i < 3; i++)
                         {
-                            for (int i = 0; i < 3; i++)
-                            {
-                                maxscl[window, i] = (int)unit.bitReader.GetBits(17);
-                            }
-                            average_maxrgb[window] = (int)unit.bitReader.GetBits(17);
-                            // Each percentile entry is a 7-bit percentage followed by a 17-bit
-                            // percentile value.
-                            num_distribution_maxrgb_percentiles[window] = (int)unit.bitReader.GetBits(4);
-                            for (int i = 0; i < num_distribution_maxrgb_percentiles[window]; i++)
-                            {
-                                distribution_maxrgb_percentages[window, i] = (int)unit.bitReader.GetBits(7);
-                                distribution_maxrgb_percentiles[window, i] = (int)unit.bitReader.GetBits(17);
-                            }
-                            fraction_bright_pixels[window] = (int)unit.bitReader.GetBits(10);
+                            maxscl[window, i] = (int)unit.bitReader.GetBits(17);
                         }
+                        average_maxrgb[window] = (int)unit.bitReader.GetBits(17);
+                        // Each percentile entry is a 7-bit percentage followed by a 17-bit
+                        // percentile value.
+                        num_distribution_maxrgb_percentiles[window] = (int)unit.bitReader.GetBits(4);
+                        for (int i = 0; i < num_distribution_maxrgb_percentiles[window]; i++)
+                        {
+                            distribution_maxrgb_percentages[window, i] = (int)unit.bitReader.GetBits(7);
+                            distribution_maxrgb_percentiles[window, i] = (int)unit.bitReader.GetBits(17);
+                        }
+                        fraction_bright_pixels[window] = (int)unit.bitReader.GetBits(10);
                     }
 
                     mastering_display_actual_peak_luminance_flag = (byte)unit.bitReader.GetBits(1);
 
-                    // The tone-mapping and saturation fields are read only inside the
-                    // mastering-display flag branch. When that flag is 0 these arrays stay null.
                     if (mastering_display_actual_peak_luminance_flag != 0)
                     {
                         num_rows_mastering_display_actual_peak_luminance = (byte)unit.bitReader.GetBits(5);
@@ -146,39 +145,42 @@ namespace Muxer.Mom
                                 mastering_display_actual_peak_luminance[row, col] = (byte)unit.bitReader.GetBits(4);
                             }
                         }
-                        tone_mapping_flag = new byte[num_windows];
-                        knee_point_x = new int[num_windows];
-                        knee_point_y = new int[num_windows];
-                        num_bezier_curve_anchors = new int[num_windows];
-                        // There are 16 slots because the anchor count is a 4-bit value, 0..15.
-                        bezier_curve_anchors = new int[num_windows, 16];
-                        color_saturation_mapping_flag = new byte[num_windows];
-                        color_saturation_weight = new byte[num_windows];
+                    }
 
-                        for (int window = 0; window < num_windows; window++)
+                    // The tone-mapping and saturation fields follow whatever the
+                    // mastering-display flag is.
+                    tone_mapping_flag = new byte[num_windows];
+                    knee_point_x = new int[num_windows];
+                    knee_point_y = new int[num_windows];
+                    num_bezier_curve_anchors = new int[num_windows];
+                    // There are 16 slots because the anchor count is a 4-bit value, 0..15.
+                    bezier_curve_anchors = new int[num_windows, 16];
+                    color_saturation_mapping_flag = new byte[num_windows];
+                    color_saturation_weight = new byte[num_windows];
+
+                    for (int window = 0; window < num_windows; window++)
+                    {
+                        tone_mapping_flag[window] = (byte)unit.bitReader.GetBits(1);
+                        // When tone mapping is off, the knee point and anchor entries for that
+                        // window stay 0.
+                        if (tone_mapping_flag[window] != 0)
                         {
-                            tone_mapping_flag[window] = (byte)unit.bitReader.GetBits(1);
-                            // When tone mapping is off, the knee point and anchor entries for that
-                            // window stay 0.
-                            if (tone_mapping_flag[window] != 0)
+                            knee_point_x[window] = (int)unit.bitReader.GetBits(12);
+                            knee_point_y[window] = (int)unit.bitReader.GetBits(12);
+                            num_bezier_curve_anchors[window] = (int)unit.bitReader.GetBits(4);
+
+                            for (int i = 0; i < num_bezier_curve_anchors[window]; i++)
                             {
-                                knee_point_x[window] = (int)unit.bitReader.GetBits(12);
-                                knee_point_y[window] = (int)unit.bitReader.GetBits(12);
-                                num_bezier_curve_anchors[window] = (int)unit.bitReader.GetBits(4);
-
-                                for (int i = 0; i < num_bezier_curve_anchors[window]; i++)
-                                {
-                                    bezier_curve_anchors[window, i] = (int)unit.bitReader.GetBits(10);
-                                }
+                                bezier_curve_anchors[window, i] = (int)unit.bitReader.GetBits(10);
                             }
+                        }
 
-                            color_saturation_mapping_flag[window] = (byte)unit.bitReader.GetBits(1);
+                        color_saturation_mapping_flag[window] = (byte)unit.bitReader.GetBits(1);
 
-                            // When saturation mapping is off, the weight for that window stays 0.
-                            if (color_saturation_mapping_flag[window] != 0)
-                            {
-                                color_saturation_weight[window] = (byte)unit.bitReader.GetBits(6);
-                            }
+                        // When saturation mapping is off, the weight for that window stays 0.
+                        if (color_saturation_mapping_flag[window] != 0)
+                        {
+                            color_saturation_weight[window] = (byte)unit.bitReader.GetBits(6);
                         }
                     }
                 }

@@ -43,12 +43,12 @@ namespace Muxer.Playlist
         /// are written only by the branches in Mux that use them.
         /// </summary>
         [PropertyOrder(20)]
-        [DynamicPropertyFilter("type", "set2,set3")]
+        [DynamicPropertyFilter("type", "set2,set3,set4")]
         public byte ref_to_SubPath_id { get { return (m_ref_to_SubPath_id); } set { m_ref_to_SubPath_id = value; } }
 
         byte m_ref_to_subClip_entry_id;
         [PropertyOrder(30)]
-        [DynamicPropertyFilter("type", "set2")]
+        [DynamicPropertyFilter("type", "set2,set4")]
         public byte ref_to_subClip_entry_id { get { return (m_ref_to_subClip_entry_id); } set { m_ref_to_subClip_entry_id = value; } }
 
         ushort m_ref_to_stream_PID_of_mainClip;
@@ -58,7 +58,7 @@ namespace Muxer.Playlist
 
         ushort m_ref_to_stream_PID_of_subClip;
         [PropertyOrder(50)]
-        [DynamicPropertyFilter("type", "set2")]
+        [DynamicPropertyFilter("type", "set2,set4")]
         public ushort ref_to_stream_PID_of_subClip { get { return (m_ref_to_stream_PID_of_subClip); } set { m_ref_to_stream_PID_of_subClip = value; } }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public MoviePlayListFileMPLSPlayListPlayItemSTN_tableStream_entry()
@@ -84,15 +84,15 @@ namespace Muxer.Playlist
                 bw.SetBits(this.ref_to_stream_PID_of_mainClip, 16);
                 bw.FillByByte(0, 6);
             }
-            if (type == StreamEntryType.set2)
+            // set4 shares the set2 layout: a sub-path id, a sub-clip entry id and a sub-clip PID.
+            if (type == StreamEntryType.set2 || type == StreamEntryType.set4)
             {
                 bw.SetBits(this.ref_to_SubPath_id, 8);
                 bw.SetBits(this.ref_to_subClip_entry_id, 8);
                 bw.SetBits(this.ref_to_stream_PID_of_subClip, 16);
                 bw.FillByByte(0, 4);
             }
-            // set3 and set4 share one layout: a sub-path id and a main-clip PID.
-            if (type == StreamEntryType.set3 || type == StreamEntryType.set4)
+            if (type == StreamEntryType.set3)
             {
                 bw.SetBits(this.ref_to_SubPath_id, 8);
                 bw.SetBits(this.ref_to_stream_PID_of_mainClip, 16);

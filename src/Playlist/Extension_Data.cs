@@ -71,9 +71,7 @@ namespace Muxer.Playlist
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool PiPOnly()
     {
-      // Static metadata is not checked here, so PiP data together with static metadata still takes
-      // the PiP-only path and the static metadata is not written.
-      if (pip_metadata != null && subPathes == null && STNTable == null) return true;
+      if (pip_metadata != null && subPathes == null && STNTable == null && staticMetadata == null) return true;
       else return false;
     }
 

@@ -276,9 +276,8 @@ namespace Muxer.Project
                     {
                         for (int k = 0; k < BackgroundVideoOffsetSequenceNumber; k++)
                         {
-                            // An entry of 0xFF means leave this slot alone. A skipped slot also
-                            // does not advance idx, so the next written value moves into its
-                            // place. Outer rounds past the end of the array write nothing.
+                            // An entry of 0xFF means leave this slot alone; idx still steps
+                            // past it. Outer rounds past the end of the array write nothing.
                             if (j < mvcOffsetSequences.Length && mvcOffsetSequences[j] != 0xFF)
                             {
                                 byte bt = (byte)mvcOffsetSequences[j];
@@ -289,8 +288,8 @@ namespace Muxer.Project
                                     bt |= 0x80;
                                 }
                                 data[idx] = bt;
-                                idx++;
                             }
+                            idx++;
                         }
                     }
 

@@ -182,6 +182,8 @@ namespace Muxer.Project
 			// progress. For example, 2 clips done plus 250 gives 2250.
 			fullProgress.Value = currentClipForProgress * 1000 + localProgress.Value;
 
+			// The worker threads add to stringsOnLog while this thread flushes it.
+			lock (stringsOnLog)
 			if (stringsOnLog.Count > 0)
 			{
 				if (logCompile != null)
@@ -739,7 +741,7 @@ namespace Muxer.Project
 
 		private void createSSIF(Clpi c1, Clpi c2, String BDPath, OnLogOutputEvent logCompile)
 		{
-			Directory.CreateDirectory(BDPath + "BDMV\\STREAM\\");
+			Directory.CreateDirectory(BDPath + "BDMV\\STREAM\\SSIF\\");
 
 			String AVCName = BDPath + "BDMV\\STREAM\\" + c1.file_index.ToString("00000") + ".m2ts";
 			String MVCName = BDPath + "BDMV\\STREAM\\" + c2.file_index.ToString("00000") + ".m2ts";
@@ -914,7 +916,7 @@ namespace Muxer.Project
 				if (i < 2) continue;
 				if (abort_flag) break;
 
-				if (!isInMVCThreadMux((int)Clip.file_index) && !Clip.InProcess && !Clip.IsMuxed && Clip.AllowMuxInThread && !isMVCandShouldWaitMainEye((int)Clip.file_index))
+				if (!isInMVCThreadMux((int)Clip.file_index) && !Clip.InProcess && !Clip.IsMuxed && Clip.AllowMuxInThread && !isMVCandShouldWaitMainEye((int)Clip.file_index) && claimClip(Clip))
 				{
 					Clpi mainEyeClip = null;
 
@@ -975,7 +977,7 @@ namespace Muxer.Project
 
 						// Worker threads queue their log lines instead of calling logCompile.
 						// OnProgress and Mux pass them on from the calling thread.
-						stringsOnLog.Add(name + ": =================Mux M2TS. PLease wait. Clip: " + Clip.file_index.ToString("00000") + ".m2ts=================");
+						lock (stringsOnLog) stringsOnLog.Add(name + ": =================Mux M2TS. PLease wait. Clip: " + Clip.file_index.ToString("00000") + ".m2ts=================");
 
 						Clip.progress = OnProgress2;
 						Clip.Mux(Path + "BDMV\\STREAM\\" + Clip.file_index.ToString("00000") + ".m2ts", GetClipInfoByID(Clip.file_index), logCompile, 
@@ -985,15 +987,29 @@ namespace Muxer.Project
 						Application.DoEvents();
 						currentClipForProgress++;
 
-						stringsOnLog.Add(name + ": ============Mux M2TS: " + Clip.file_index.ToString("00000") + ".m2ts");
+						lock (stringsOnLog) stringsOnLog.Add(name + ": ============Mux M2TS: " + Clip.file_index.ToString("00000") + ".m2ts");
 					}
 					catch (Exception e)
 					{
 						// The "!ERR: " prefix marks a failure from a worker thread. When the line
 						// is flushed it is logged at level 3, sets the abort flag and throws.
-						stringsOnLog.Add("!ERR: " + name + ": Catched an error on Mux M2TS: " + Clip.file_index.ToString("00000") + ".m2ts: " + e.Message);
+						lock (stringsOnLog) stringsOnLog.Add("!ERR: " + name + ": Catched an error on Mux M2TS: " + Clip.file_index.ToString("00000") + ".m2ts: " + e.Message);
 					}
 				}
+			}
+		}
+
+		/// <summary>
+		/// Marks the clip as in process unless another thread has already taken it or muxed it,
+		/// so that two threads never mux the same clip.
+		/// </summary>
+		private bool claimClip(Clip clip)
+		{
+			lock (Clips)
+			{
+				if (clip.InProcess || clip.IsMuxed) return false;
+				clip.InProcess = true;
+				return true;
 			}
 		}
 
@@ -1121,6 +1137,8 @@ namespace Muxer.Project
 		{
 			this.Path = Path;
 			this.logCompile = logCompile;
+			// A run that ended in an error leaves the flag set.
+			abort_flag = false;
 
 			long T1 = DateTime.Now.Ticks;
 
@@ -1192,7 +1210,7 @@ namespace Muxer.Project
 
 					// The same skip rules as the worker threads apply here, so a clip already
 					// started or finished on a worker is not muxed twice.
-					if (!isInMVCThreadMux((int)Clip.file_index) && !Clip.InProcess && !Clip.IsMuxed && !isMVCandShouldWaitMainEye((int)Clip.file_index))
+					if (!isInMVCThreadMux((int)Clip.file_index) && !Clip.InProcess && !Clip.IsMuxed && !isMVCandShouldWaitMainEye((int)Clip.file_index) && claimClip(Clip))
 					{
 						Clpi mainEyeClip = null;
 
@@ -1307,6 +1325,7 @@ namespace Muxer.Project
 
 				// Lines queued by the workers after the last OnProgress call are flushed here,
 				// before the interleaving thread is awaited.
+				lock (stringsOnLog)
 				if (stringsOnLog.Count > 0)
 				{
 					if (logCompile != null)

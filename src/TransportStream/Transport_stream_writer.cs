@@ -129,8 +129,8 @@ namespace Muxer.TransportStream
             clpi = new Muxer.ClipInfo.Clpi();
             TS_Recording_rate = TS_recording_rate;
 
-            this.msc = new MediaStreamsController(clip, TS_Recording_rate, copy_permision_indicator, out arrival_time_stamp, bufferUnderflow, unrecognizedStream);
             this.copy_permision_indicator = (byte)clip.copy_permision_indicator;
+            this.msc = new MediaStreamsController(clip, TS_Recording_rate, copy_permision_indicator, out arrival_time_stamp, bufferUnderflow, unrecognizedStream);
             
             // Each interval is rounded down to a multiple of Delta, then four Deltas are taken off
             // so the table is due slightly before the limit. Example: Delta 100 gives 2538000 -

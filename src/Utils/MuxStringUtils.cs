@@ -35,9 +35,9 @@ namespace Muxer.Utils
             {
                 for (int i = 0; i < length; i++)
                 {
-                    // The search range is symbol.Length characters starting at i. A match at index
-                    // 0 is not counted because the test is > 0.
-                    if (original.IndexOf(symbol, i, symbol.Length) > 0)
+                    // The search range is symbol.Length characters starting at i, cut short at the
+                    // end of the string. A match at index 0 is not counted because the test is > 0.
+                    if (original.IndexOf(symbol, i, Math.Min(symbol.Length, original.Length - i)) > 0)
                     {
                         count++;
                     }
