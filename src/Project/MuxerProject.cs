@@ -723,8 +723,10 @@ namespace Muxer.Project
 			startFineIdx1 = 0;
 			startFineIdx2 = 0;
 
+			// The boundaries stop at the shorter clip's packs, after whose last start point each
+			// clip's last extent runs to the end of its file.
 			int i = getNextBufferIndex(c1, 0);
-			for (; i < c1.SSPacks.Length; i = getNextBufferIndex(c1, i))
+			for (; i < Math.Min(c1.SSPacks.Length, c2.SSPacks.Length); i = getNextBufferIndex(c1, i))
 			{
 				Array.Resize<Int32>(ref c1.extensionData.ExtentStartPoint.SPN_extent_start, c1.extensionData.ExtentStartPoint.SPN_extent_start.Length + 1);
 				// SSPacks holds positions in 32-packet units, so multiplying by 32 gives a source
